@@ -1,0 +1,6 @@
+namespace GaldaRia.App.ViewModels;
+
+/// <summary>
+/// Backing model for the Tools utility page.
+/// </summary>
+public class ToolsViewModel : ViewModelBase;

@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+
+namespace GaldaRia.App.Views.MainScreen;
+
+public partial class FooterPanel : UserControl
+{
+    public FooterPanel()
+    {
+        // Loads the XAML; its bindings expect a MainViewModel data context.
+        InitializeComponent(true);
+    }
+}

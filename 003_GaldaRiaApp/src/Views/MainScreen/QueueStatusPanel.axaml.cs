@@ -1,0 +1,17 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace GaldaRia.App.Views.MainScreen;
+
+public partial class QueueStatusPanel : UserControl
+{
+    /// <summary>
+    /// Layout comes from the paired .axaml file; InitializeComponent must run before child controls
+    /// are accessed.
+    /// </summary>
+    public QueueStatusPanel()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,15 @@
+using Avalonia.Controls;
+
+namespace GaldaRia.App.Views.MainScreen;
+
+/// <summary>Settings page; app-wide settings live here.</summary>
+public partial class SettingsPanel : UserControl
+{
+    /// <summary>
+    /// Layout and bindings come from SettingsPanel.axaml, typed against SettingsViewModel.
+    /// </summary>
+    public SettingsPanel()
+    {
+        InitializeComponent();
+    }
+}
