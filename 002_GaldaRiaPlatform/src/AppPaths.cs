@@ -43,6 +43,9 @@ public static class AppPaths
     /// <summary>Path to the encryption key file: <c>key.bin</c>.</summary>
     public static string KeyPath => Path.Combine(DataDir, "key.bin");
 
+    /// <summary>The launcher-owned Necroid tools folder (<c>tools/necroid</c>).</summary>
+    public static string NecroidDir => Path.Combine(DataDir, "tools", "necroid");
+
     /// <summary>Path to the logs directory.</summary>
     public static string LogsDir
     {

@@ -4,7 +4,6 @@ using System.Net.Http.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 using GaldaRia.Core.Models;
-using GaldaRia.Core.Portal;
 
 namespace GaldaRia.Core.Api;
 
@@ -83,16 +82,16 @@ public sealed class MeClient
 		// there is no login name, also fills the user id field. A character counts as Alive only
 		// when its credentials can be used.
 		var mapped = resp.Accounts.Select(account => new Player(
-			Id: account.Id,
-			DiscordUserId: account.LoginName ?? account.Label,
-			DiscordUsername: string.Empty,
-			Type: account.Type == "Staff" ? PlayerType.Staff : PlayerType.Member,
+			PlayerId: account.Id,
+			Username: account.LoginName ?? account.Label,
+			Password: string.Empty,
+			Type: account.Type == "Staff" ? PlayerType.Staff : PlayerType.Character,
 			CharacterId: account.CharacterId,
 			CharacterName: account.Label,
 			CharacterStatus: account.CanUseCredentials ? CharacterStatus.Alive : null,
-			PictureUrl: OwnedPictureUrl(account.PictureId),
-			IsFired: false, FiredAt: null,
-			Servers: account.Servers,
+			CharacterImageUrl: OwnedPictureUrl(account.PictureId),
+			IsOnlineNow: false, LastPlayedAt: null,
+			QueueServers: account.Servers,
 			SeasonId: account.SeasonId,
 			SeasonName: account.SeasonName,
 			UnavailableReasons: account.UnavailableReasons,
@@ -134,11 +133,11 @@ public sealed class MeClient
 		if (_wlp)
 		{
 			var c = await resp.Content.ReadFromJsonAsync<WlpCharacter>(JsonDefaults.Options, ct).ConfigureAwait(false);
-			// Playstyle falls back to a dash when missing; created and updated times, player,
-			// owner counts and stats are not sent on this route.
-			return c is null ? null : new CharacterDetail(Id: c.Id, Name: c.Name, Pronouns: c.Pronouns, Birthday: c.Birthday, Age: c.Age,
-				Playstyle: c.Playstyle ?? "—", Status: c.Status, Background: c.Background, Personality: c.Personality, Appearance: c.Appearance,
-				PictureUrl: OwnedPictureUrl(c.PictureId), CreatedAt: null, UpdatedAt: null, Player: null, OwnerStatusCounts: null, Stats: null, HeightCm: c.HeightCm);
+			// Playstyle falls back to a dash when missing; created and approved times, player,
+			// skills and stats are not sent on this route.
+			return c is null ? null : new CharacterDetail(CharacterId: c.Id, Name: c.Name, Pronouns: c.Pronouns, Birthday: c.Birthday, Age: c.Age,
+				PlayStyle: c.Playstyle ?? "—", Status: c.Status, Background: c.Background, Personality: c.Personality, Appearance: c.Appearance,
+				ImageUrl: OwnedPictureUrl(c.PictureId), CreatedAt: null, ApprovedAt: null, Player: null!, Skills: null!, Stats: null!, HeightCm: c.HeightCm);
 		}
 
 		// Only this route's result goes through the age cleanup.

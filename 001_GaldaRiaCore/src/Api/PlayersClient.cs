@@ -193,17 +193,17 @@ public sealed class PlayersClient
             var detail = await response.Content
                 .ReadFromJsonAsync<WlpDetail>(JsonDefaults.Options, ct)
                 .ConfigureAwait(false);
-            // WLP's detail carries no kills, deaths, lives, stats or online flag, so those fields
-            // are left null or zero; a character without a playstyle shows "—".
+            // WLP's detail carries no review times, story, play time, skills, stats or online flag,
+            // so those fields are left null or zero; a character without a playstyle shows "—".
             return detail is null ? null : new PublicCharacterDetail(
                 detail.Id, detail.Name, detail.Pronouns, detail.Birthday, detail.Age,
                 detail.Playstyle ?? "—", Status(detail.GraveyardedAt),
                 detail.Background, detail.Personality, detail.Appearance,
                 Picture(detail.Id, detail.PictureUrl),
-                DateKills: null, DateDeaths: null,
+                CreatedAt: null, ApprovedAt: null,
                 GraveyardedAt: detail.GraveyardedAt?.UtcDateTime,
-                RecordedLives: null, IsOnline: false, KdRatio: 0, LastSeen: null,
-                GraveyardCause: null, SkillSnapshot: null, Stats: null, SeasonName: null,
+                GraveyardStory: null, IsOnlineNow: false, HoursPlayed: 0, LastPlayedAt: null,
+                InGameName: null, Skills: null!, Stats: null!, DiscordUsername: null,
                 HeightCm: detail.HeightCm);
         }
 
@@ -219,13 +219,13 @@ public sealed class PlayersClient
     private static CharacterSummary Map(WlpSummary character, bool online = false) => new(
         character.Id,
         character.Name,
-        FactionName: null,
-        Level: 0,
-        Playstyle: character.Playstyle ?? "—",
+        Pronouns: null!,
+        Age: 0,
+        PlayStyle: character.Playstyle ?? "—",
         Status: Status(character.GraveyardedAt),
-        PictureUrl: Picture(character.Id, character.PictureUrl),
-        IsOnline: online,
-        GraveyardedAt: null);
+        ImageUrl: Picture(character.Id, character.PictureUrl)!,
+        IsOnlineNow: online,
+        LastPlayedAt: null);
     /// <summary>
     /// Only the presence of a graveyard timestamp decides the status; its value is ignored here.
     /// </summary>

@@ -152,43 +152,44 @@ public sealed class QueueClient
             "Connected" => SessionState.Online,
             _ => SessionState.Leaving
         };
-        // A countdown is exposed only while a Joining entry is not paused; Queued, Online and
-        // Leaving entries, and paused ones, get no ExpiresAt here, though the raw value still goes
-        // out as WlpExpiresAt.
+        // A countdown is exposed as JoinGameTime only while a Joining entry is not paused; Queued,
+        // Online and Leaving entries, and paused ones, get none, though the raw value still goes
+        // out as ExpiresAt.
         var expires = state == SessionState.Joining && !entry.Paused ? entry.ExpiresAt : null;
         return new QueueMe(
-            HasEntry: state == SessionState.Queued,
-            HasSession: state != SessionState.Queued,
-            State: state,
+            InQueue: state == SessionState.Queued,
+            HasActiveSession: state != SessionState.Queued,
+            SessionState: state,
             Position: entry.Position ?? 0,
-            JoinedAt: entry.JoinedAt.UtcDateTime,
-            ExpiresAt: expires?.UtcDateTime,
-            GraceUntil: null,
-            InGracePeriod: false,
-            CanSwap: false,
-            HoldSeconds: 0,
+            JoinAt: entry.JoinedAt.UtcDateTime,
+            JoinGameTime: expires?.UtcDateTime,
+            LeaveGameTime: null,
+            DidSwapFromPlayer: false,
+            DidExtendLoginChance: false,
+            DropBacksUsedThisSession: 0,
             SelectedPlayer: new QueueSelectedPlayer(
                 entry.AccountId,
                 entry.LoginName,
                 string.Empty,
-                entry.AccountType == "Staff" ? PlayerType.Staff : PlayerType.Normal,
+                entry.AccountType == "Staff" ? PlayerType.Staff : PlayerType.Character,
                 state == SessionState.Online,
                 true,
                 null,
-                entry.AccountName),
-            Server: null,
-            WlpEntryId: entry.Id,
-            WlpExpiresAt: entry.ExpiresAt,
-            WlpCanLeave: entry.CanLeave,
-            WlpPaused: entry.Paused,
-            WlpServerName: entry.ServerName,
-            WlpServerId: entry.ServerId,
+                entry.AccountName,
+                null),
+            ServerInfo: null!,
+            EntryId: entry.Id,
+            ExpiresAt: entry.ExpiresAt,
+            MemberCanLeave: entry.CanLeave,
+            Paused: entry.Paused,
+            ServerName: entry.ServerName,
+            ServerId: entry.ServerId,
             WlpStatus: entry.Status,
-            WlpMessage: entry.Message,
-            WlpLinkedTravelId: entry.LinkedTravelId,
-            WlpCanDropBack: entry.CanDropBack,
-            WlpCanExtendLogin: entry.CanExtendLogin,
-            WlpMaxDropBackPositions: entry.MaxDropBackPositions);
+            Message: entry.Message,
+            LinkedTravelId: entry.LinkedTravelId,
+            MemberCanDropBack: entry.CanDropBack,
+            MemberCanExtendLogin: entry.CanExtendLogin,
+            MaxDropBackPositions: entry.MaxDropBackPositions);
     }
 
     public async Task<QueueMe?> SwapAsync(Guid playerId, CancellationToken ct = default)
