@@ -23,7 +23,7 @@ public static class Program
 {
     private const string SingleInstanceMutex = @"Global\GaldaRia.SingleInstance.v1";
 
-    public static IHost AppHost { get; private set; } = null!;
+    public static IHost AppHost { get; internal set; } = null!;
 
     [STAThread]
     public static void Main(string[] args)
@@ -74,7 +74,7 @@ public static class Program
             .WithInterFont()
             .LogToTrace();
 
-    private static IHost BuildHost(string[] args)
+    internal static IHost BuildHost(string[] args)
     {
         var builder = Host.CreateApplicationBuilder(args);
 

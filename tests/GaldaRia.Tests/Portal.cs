@@ -42,7 +42,7 @@ public abstract class PortalTest : IAsyncLifetime
         Stub.BaseAddress = new Uri(_app.Urls.First());
     }
 
-    public async Task DisposeAsync()
+    public virtual async Task DisposeAsync()
     {
         foreach (var sp in _providers) await sp.DisposeAsync();
         await _app.DisposeAsync();

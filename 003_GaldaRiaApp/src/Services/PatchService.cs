@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using GaldaRia.App.Services.Necroid;
 using GaldaRia.Core.Models;
-using GaldaRia.Core.Runtime;
 
 namespace GaldaRia.App.Services;
 

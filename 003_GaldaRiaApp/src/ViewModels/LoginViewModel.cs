@@ -19,7 +19,7 @@ namespace GaldaRia.App.ViewModels;
 /// Launch panel here: we embed a copy of <see cref="LaunchPanelViewModel"/> so the game can still be
 /// launched from this view without signing in first.
 /// </summary>
-public class LoginViewModel : ViewModelBase
+public partial class LoginViewModel : ViewModelBase
 {
     private readonly AuthService _auth;
     private readonly IBrowserLauncher _browser;

@@ -310,6 +310,7 @@ public partial class MainScreenViewModel : ViewModelBase
         Account = account;
         Tools = tools;
         Server = serverInfo;
+        Server.UsesWlp = UsesWlp;
         Roster = roster;
         Column = column;
         Queue = queueActions;

@@ -8,7 +8,6 @@ using Microsoft.Extensions.Logging;
 using GaldaRia.App.Services;
 using GaldaRia.App.Services.Changelogs;
 using GaldaRia.App.Services.OperationStatus;
-using GaldaRia.App.Services.PortForwarding;
 using GaldaRia.App.Services.Update;
 using GaldaRia.App.Views;
 using GaldaRia.Core.Auth;
@@ -172,7 +171,7 @@ public partial class MainWindowViewModel : ViewModelBase
         if (!_updates.IsSupported) return;
         try
         {
-            var update = await _updates.CheckAsync(manual: false).ConfigureAwait(false);
+            var update = await _updates.CheckAsync(force: false).ConfigureAwait(false);
             // Null means no newer release, so no prompt is shown.
             if (update is null) return;
             Dispatcher.UIThread.Post(() => ShowUpdatePrompt(update));

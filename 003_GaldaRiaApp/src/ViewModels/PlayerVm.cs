@@ -64,7 +64,7 @@ public partial class PlayerVm : ObservableObject
     {
         CharacterStatus.Alive => "Alive",
         CharacterStatus.Graveyard => "Graveyard",
-        CharacterStatus.FlaggedForReview => "Pending Review",
+        CharacterStatus.PendingReview => "Pending Review",
         CharacterStatus.PendingAdjustment => "Pending Adjustment",
         CharacterStatus.PendingAlive => "Pending Alive",
         CharacterStatus.PendingDeletion => "Pending Deletion",

@@ -169,7 +169,7 @@ public partial class QueueViewModel : ViewModelBase
         try
         {
             var players = await _me.GetPlayersAsync(ct).ConfigureAwait(false) ?? [];
-            var chars = players.Where(p => p.Type == PlayerType.User && p.CharacterStatus == CharacterStatus.Active).ToArray();
+            var chars = players.Where(p => p.Type == PlayerType.Character && p.CharacterStatus == CharacterStatus.Alive).ToArray();
             var staff = players.Where(p => p.Type == PlayerType.Staff).ToArray();
             Dispatcher.UIThread.Post(() =>
             {

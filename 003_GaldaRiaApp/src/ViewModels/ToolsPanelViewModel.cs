@@ -3,4 +3,4 @@ namespace GaldaRia.App.ViewModels;
 /// <summary>
 /// Backing model for the Tools utility page.
 /// </summary>
-public class ToolsViewModel : ViewModelBase;
+public class ToolsPanelViewModel : ViewModelBase;

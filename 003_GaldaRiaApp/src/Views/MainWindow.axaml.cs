@@ -1,4 +1,5 @@
 using System;
+using Avalonia;
 using Avalonia.Controls;
 
 namespace GaldaRia.App.Views;
@@ -14,7 +15,7 @@ public partial class MainWindow : Window
         // Padding mirrors OffScreenMargin so content shifts inward by the part of the window the
         // platform pushes off-screen when maximized; the observable emits the current value first,
         // so padding is set immediately.
-        _offScreenMarginSub = OffScreenMarginProperty.GetObservable(this)
+        _offScreenMarginSub = this.GetObservable(OffScreenMarginProperty)
             .Subscribe(new ActionObserver<Avalonia.Thickness>(m => Padding = m));
     }
 

@@ -2,14 +2,14 @@ using Avalonia.Controls;
 
 namespace GaldaRia.App.Views;
 
-public partial class ToolsView : UserControl
+public partial class ToolsPanelView : UserControl
 {
     /// <summary>
     /// Declares no data type, so its markup binds nothing from the DataContext.
     /// </summary>
-    public ToolsView()
+    public ToolsPanelView()
     {
-        // Builds the static cards from ToolsView.axaml.
+        // Builds the static cards from ToolsPanelView.axaml.
         InitializeComponent();
     }
 }

@@ -23,7 +23,7 @@ public sealed class ChimeTrigger
     public void Observe(QueueMe? value)
     {
         // Ready means ready to log in with a created player selected.
-        var isReady = value is { SessionState: SessionState.ReadyToLogin, SelectedPlayer.IsCreated: true };
+        var isReady = value is { SessionState: SessionState.Joining, SelectedPlayer.IsCreated: true };
         if (isReady && !_wasReady && _prefs.Current.ChimeEnabled)
         {
             _log.LogInformation("ChimeTrigger: ready-to-login transition; firing chime.");

@@ -476,8 +476,8 @@ public sealed class NecroidPatchService : IPatchService
         var rc = await _runner.RunAsync(
                 BinaryPath, BinDir, ModUpdateArgs,
                 onLine: OnNecroidLine, onStdoutLine: captureStdout,
-                externalCancellation: ct,
-                environment: null)
+                ct: ct,
+                env: null)
             .ConfigureAwait(false);
 
         if (rc != 0)
@@ -552,8 +552,8 @@ public sealed class NecroidPatchService : IPatchService
                 BinDir,
                 ["doctor", "--to", "client"],
                 onLine: line => { sink.AppendLine(line); DetectJavaMissing(line); },
-                externalCancellation: ct,
-                environment: null)
+                ct: ct,
+                env: null)
             .ConfigureAwait(false);
     }
 

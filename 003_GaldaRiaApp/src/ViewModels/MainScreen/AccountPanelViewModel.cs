@@ -163,7 +163,7 @@ public partial class AccountPanelViewModel : ViewModelBase
     // ----- Multi-account menu actions -----
 
     // Display list for the multi-account menu: per-account rows tagged with
-    // ItemKind=switch/separator/add/signout so the XAML can dispatch clicks differently.
+    // Kind=switch/separator/add/signout so the XAML can dispatch clicks differently.
     public IReadOnlyList<AccountMenuItem> BuildAccountMenuItems()
     {
         var accounts = _auth.ListAccounts();
@@ -177,27 +177,27 @@ public partial class AccountPanelViewModel : ViewModelBase
             // unnamed account shows "Account 2".
             var display = !string.IsNullOrWhiteSpace(a.DisplayName) ? a.DisplayName : $"Account {n}";
             items.Add(new AccountMenuItem(
-                Label: display,
+                Header: display,
                 IsActive: a.Id == activeId,
-                Enabled: true,
-                ItemKind: "switch",
+                IsEnabled: true,
+                Kind: "switch",
                 AccountId: a.Id));
         }
-        items.Add(new AccountMenuItem("-", false, false, "separator", null));
+        items.Add(new AccountMenuItem("-", false, false, "separator", null!));
         // With AccountCap 3, two accounts allow adding; at three the row stays visible but
         // disabled with the cap in its label.
         var canAdd = accounts.Count < AccountCap;
         items.Add(new AccountMenuItem(
-            Label: canAdd ? "Add account…" : $"Add account… (max {AccountCap})",
+            Header: canAdd ? "Add account…" : $"Add account… (max {AccountCap})",
             IsActive: false,
-            Enabled: canAdd,
-            ItemKind: "add",
-            AccountId: null));
+            IsEnabled: canAdd,
+            Kind: "add",
+            AccountId: null!));
         items.Add(new AccountMenuItem(
             "Sign out current", false,
-            Enabled: _auth.IsSignedIn,
-            ItemKind: "signout",
-            AccountId: null));
+            IsEnabled: _auth.IsSignedIn,
+            Kind: "signout",
+            AccountId: null!));
         return items;
     }
 

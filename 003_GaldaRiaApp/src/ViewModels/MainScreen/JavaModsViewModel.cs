@@ -122,13 +122,3 @@ public sealed partial class JavaModsViewModel : ViewModelBase
         return !IsBusy;
     }
 }
-
-public sealed class JavaModItem(ClientJavaMods.Module mod, bool enabled) : ObservableObject
-{
-    public string Id { get; } = mod.Id;
-    public string Name { get; } = mod.Name;
-    public string? Description { get; } = mod.Description;
-
-    private bool _enabled = enabled;
-    public bool Enabled { get => _enabled; set => SetProperty(ref _enabled, value); }
-}

@@ -231,12 +231,12 @@ public partial class NecroidPanelViewModel : ViewModelBase
                             category: m.Category,
                             description: m.Description,
                             clientOnly: m.ClientOnly,
-                            dependencies: m.Dependencies,
-                            incompatibleWith: m.IncompatibleWith,
-                            version: m.Version,
+                            deps: m.Dependencies,
+                            incompat: m.IncompatibleWith,
+                            availableVersion: m.Version,
                             installedVersion: installed,
                             isSelected: initialSet.Contains(m.BaseName),
-                            onSelectionChanged: RecomputeIsDirty);
+                            onToggled: RecomputeIsDirty);
                     })
                     .ToList();
                 Categories.Add(new NecroidModCategory(group.Key, items));
@@ -254,12 +254,12 @@ public partial class NecroidPanelViewModel : ViewModelBase
                 category: "",
                 description: "",
                 clientOnly: false,
-                dependencies: Array.Empty<string>(),
-                incompatibleWith: Array.Empty<string>(),
-                version: "",
+                deps: Array.Empty<string>(),
+                incompat: Array.Empty<string>(),
+                availableVersion: "",
                 installedVersion: null,
                 isSelected: true,
-                onSelectionChanged: RecomputeIsDirty))
+                onToggled: RecomputeIsDirty))
             .ToList();
         // Fallback items are all pre-selected, matching the first-run selection, so IsDirty starts
         // false even with no catalog.

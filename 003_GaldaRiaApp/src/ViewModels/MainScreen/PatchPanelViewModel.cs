@@ -66,13 +66,13 @@ public partial class PatchPanelViewModel : ViewModelBase
                 {
                     _operationActive = true;
                     _forwardedLineCount = 0;
-                    _status.Start("Running NECROID…", indeterminate: true);
+                    _status.Start("Running NECROID…");
                 }
                 else
                 {
                     // A new Patching state while an operation is already open restarts the footer
                     // and its line count, so the new run's log starts from its first line.
-                    _status.Start("Running NECROID…", indeterminate: true);
+                    _status.Start("Running NECROID…");
                     _forwardedLineCount = 0;
                 }
             }
@@ -106,7 +106,7 @@ public partial class PatchPanelViewModel : ViewModelBase
             {
                 _operationActive = true;
                 _forwardedLineCount = 0;
-                _status.Start("Updating NECROID…", indeterminate: true);
+                _status.Start("Updating NECROID…");
             }
 
             var lines = patch.LogLines;
@@ -132,7 +132,7 @@ public partial class PatchPanelViewModel : ViewModelBase
             {
                 _operationActive = true;
                 _forwardedLineCount = 0;
-                _status.Start("Updating NECROID…", indeterminate: true);
+                _status.Start("Updating NECROID…");
             }
             _status.SetStatus(s);
         });
@@ -166,7 +166,7 @@ public partial class PatchPanelViewModel : ViewModelBase
 
     /// <summary>Runs a silent update check through the patch service.</summary>
     public Task EnsureUpToDateAsync(CancellationToken ct) =>
-        _patch.EnsureUpToDateAsync(show: false, ct);
+        _patch.EnsureUpToDateAsync(force: false, ct);
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(PatchStateText))]
@@ -209,9 +209,9 @@ public partial class PatchPanelViewModel : ViewModelBase
 
         try
         {
-            // show: true makes this a visible check, unlike the silent EnsureUpToDateAsync above.
+            // force: true makes this a visible check past the interval, unlike the silent EnsureUpToDateAsync above.
             // Failures are only logged.
-            await _patch.EnsureUpToDateAsync(show: true, CancellationToken.None);
+            await _patch.EnsureUpToDateAsync(force: true, CancellationToken.None);
         }
         catch (Exception ex)
         {

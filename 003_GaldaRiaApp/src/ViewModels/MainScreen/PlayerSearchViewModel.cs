@@ -121,7 +121,7 @@ public partial class PlayerSearchViewModel : ViewModelBase, IDisposable
             if (debounce)
                 await Task.Delay(DebounceInterval, ct).ConfigureAwait(false);
 
-            var result = await _players.SearchAsync(query, page: page, registered: false, onlyOnline: false, minGear: null, minScore: null, playStyle: null, ct: ct, seasonId: season).ConfigureAwait(false);
+            var result = await _players.SearchAsync(query, page: page, onlyOnline: false, playStyle: null, ct: ct, seasonId: season).ConfigureAwait(false);
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
                 // Checked on the UI thread, where RestartSearch also runs, so a cancelled search

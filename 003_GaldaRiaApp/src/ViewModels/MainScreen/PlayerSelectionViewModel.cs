@@ -99,7 +99,7 @@ public partial class PlayerSelectionViewModel : ViewModelBase
             // Non-staff come first, then most recently played, with never-played ones last.
             ordered = records
                 .Where(p => p.Type == PlayerType.Staff
-                    || (p.CharacterStatus == CharacterStatus.Active && p.CanUseCredentials))
+                    || (p.CharacterStatus == CharacterStatus.Alive && p.CanUseCredentials))
                 .OrderBy(p => p.Type == PlayerType.Staff ? 1 : 0)
                 .ThenByDescending(p => p.LastPlayedAt ?? DateTime.MinValue)
                 .ToArray();
@@ -153,7 +153,7 @@ public partial class PlayerSelectionViewModel : ViewModelBase
 
     private PlayerVm CreatePlayer(Player player)
     {
-        var vm = new PlayerVm(player, _images, showQueueStats: true);
+        var vm = new PlayerVm(player, _images, isOwned: true);
         // A previously fetched detail is shown at once, even if stale.
         if (player.CharacterId is { } characterId
             && _detailCache.TryGetValue(characterId, out var cached))

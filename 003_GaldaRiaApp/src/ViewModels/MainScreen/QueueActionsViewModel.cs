@@ -73,6 +73,24 @@ public partial class QueueActionsViewModel : ViewModelBase
 
     private bool _updatingDestination;
 
+    public QueueActionsViewModel(
+        QueueClient queue,
+        PlayerSelectionViewModel roster,
+        ServerInfoViewModel server,
+        ILogger<QueueActionsViewModel> log)
+    {
+        _queue = queue;
+        _roster = roster;
+        _server = server;
+        _log = log;
+        // Destinations and join eligibility follow the roster, its catalog and the server statuses.
+        _roster.PropertyChanged += OnRosterSelectionChanged;
+        _roster.PropertyChanged += OnRosterLoadStateChanged;
+        _roster.CatalogChanged += OnCatalogChanged;
+        _server.WlpStatusesChanged += OnServerStatusesChanged;
+        _server.PropertyChanged += OnServerPropertyChanged;
+    }
+
     public event EventHandler<string>? ErrorRaised;
 
     public long MutationVersion { get; private set; }
@@ -214,14 +232,14 @@ public partial class QueueActionsViewModel : ViewModelBase
     /// has not been created yet.
     /// </summary>
     public bool IsCharacterCreating =>
-        QueueState?.SessionState == SessionState.Created
+        QueueState?.SessionState == SessionState.Joining
         && QueueState.SelectedPlayer is { IsCreated: false };
 
     /// <summary>
     /// True when the character is created and ready to launch the game.
     /// </summary>
     public bool IsReadyToLaunch =>
-        QueueState?.SessionState == SessionState.Created
+        QueueState?.SessionState == SessionState.Joining
         && QueueState.SelectedPlayer is { IsCreated: true } && (!UsesWlp || CanJoinOrRejoinGame);
 
     /// <summary>True when the member can join, or rejoin, the game.</summary>
@@ -231,7 +249,7 @@ public partial class QueueActionsViewModel : ViewModelBase
             // Rejoin is offered only while the entry exists, is not paused and its window has not
             // expired; the expiry is compared against the clock only when the property is re-read,
             // not on a timer.
-            EntryId: not null, Paused: false, SessionState: SessionState.Created,
+            EntryId: not null, Paused: false, SessionState: SessionState.Joining,
             ExpiresAt: { } expiresAt
         } && expiresAt > DateTimeOffset.UtcNow
         : QueueState is { SelectedPlayer.IsCreated: true } and
@@ -323,6 +341,9 @@ public partial class QueueActionsViewModel : ViewModelBase
     }
 
     public bool CanDropBackLegacy => !UsesWlp && CanDropBack;
+
+    /// <summary>A WLP drop-back also needs a valid distance in the picker.</summary>
+    public bool CanSubmitDropBack => CanDropBack && (!UsesWlp || SelectedDropBackDistance is not null);
 
     public bool ShowDropBackPicker => UsesWlp && QueueState is { MemberCanDropBack: true, MaxDropBackPositions: > 0 };
     /// <summary>

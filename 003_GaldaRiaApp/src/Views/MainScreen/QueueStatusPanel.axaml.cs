@@ -4,6 +4,9 @@ using Avalonia.Markup.Xaml;
 
 namespace GaldaRia.App.Views.MainScreen;
 
+/// <summary>
+/// Indikátor fronty pro tlačítko hlavního spuštění.
+/// </summary>
 public partial class QueueStatusPanel : UserControl
 {
     /// <summary>
@@ -12,6 +15,7 @@ public partial class QueueStatusPanel : UserControl
     /// </summary>
     public QueueStatusPanel()
     {
+        // Must run first so named controls from markup exist.
         InitializeComponent();
     }
 }

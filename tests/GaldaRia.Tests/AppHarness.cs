@@ -1,0 +1,100 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
+using Avalonia.Threading;
+using GaldaRia.App;
+using GaldaRia.App.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Velopack;
+
+[assembly: AvaloniaTestApplication(typeof(GaldaRia.Tests.TestApp))]
+
+namespace GaldaRia.Tests;
+
+/// <summary>
+/// The launcher's own Avalonia application with a desktop lifetime, on the headless platform with
+/// Skia drawing. Its start-up runs once per test, when the test has built the launcher's host.
+/// </summary>
+public sealed class TestApp : App.App
+{
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TestApp>()
+        .UseSkia()
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+
+    public override void RegisterServices()
+    {
+        ApplicationLifetime = new ClassicDesktopStyleApplicationLifetime();
+        base.RegisterServices();
+    }
+
+    public override void OnFrameworkInitializationCompleted()
+    {
+        if (Program.AppHost is not null) base.OnFrameworkInitializationCompleted();
+    }
+}
+
+/// <summary>
+/// The launcher started as <see cref="Program"/> starts it (its host, then the application's
+/// start-up with a desktop lifetime), pointed at the portal stand-in through its WL_ settings.
+/// </summary>
+public abstract class AppTest : PortalTest
+{
+    protected Window Window { get; private set; } = null!;
+    protected MainWindowViewModel Shell => Get<MainWindowViewModel>();
+
+    protected T Get<T>() where T : notnull => Program.AppHost.Services.GetRequiredService<T>();
+
+    /// <summary>Starts the launcher and waits until its first page is up.</summary>
+    protected async Task StartApp(string prefix = Wlp, params (string Key, string Value)[] settings)
+    {
+        Environment.SetEnvironmentVariable("WL_Launcher__ApiBaseUrl", Stub.BaseAddress!.ToString());
+        Environment.SetEnvironmentVariable("WL_Launcher__ApiVersionPrefix", prefix);
+        Environment.SetEnvironmentVariable("WL_Launcher__UpdateFeedUrl", new Uri(Stub.BaseAddress, "releases").ToString());
+        foreach (var (key, value) in settings)
+            Environment.SetEnvironmentVariable("WL_Launcher__" + key, value);
+        // As Main does: Velopack first, then the host, then the application's start-up.
+        VelopackApp.Build().Run();
+        Program.AppHost = Program.BuildHost([]);
+        await Program.AppHost.StartAsync();
+
+        var desktop = (ClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
+        Application.Current.OnFrameworkInitializationCompleted();
+        Window = desktop.MainWindow!;
+        Window.Show();
+        await Until(() => Shell.Content is not null);
+    }
+
+    /// <summary>Runs the UI thread until <paramref name="done"/> holds, failing after the timeout.</summary>
+    protected static async Task Until(Func<bool> done, int seconds = 15)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done())
+        {
+            if (DateTime.UtcNow > end) throw new TimeoutException("The launcher did not get there in time.");
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(25);
+        }
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>The first control of type <typeparamref name="T"/> on screen in the main window.</summary>
+    protected T? Find<T>() where T : Control =>
+        Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(Window).OfType<T>().FirstOrDefault(c => c.IsEffectivelyVisible);
+
+    public override async Task DisposeAsync()
+    {
+        Window?.Close();
+        Dispatcher.UIThread.RunJobs();
+        if (Program.AppHost is { } host)
+        {
+            await host.StopAsync();
+            host.Dispose();
+            Program.AppHost = null!;
+        }
+        foreach (var key in new[] { "ApiBaseUrl", "ApiVersionPrefix", "UpdateFeedUrl", "JavaBundleDirectory" })
+            Environment.SetEnvironmentVariable("WL_Launcher__" + key, null);
+        await base.DisposeAsync();
+    }
+}
