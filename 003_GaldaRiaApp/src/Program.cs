@@ -74,7 +74,9 @@ public static class Program
             .WithInterFont()
             .LogToTrace();
 
-    internal static IHost BuildHost(string[] args)
+    /// <param name="configure">Lets tests replace a service that would act outside the process,
+    /// such as the relaunch after an account switch.</param>
+    internal static IHost BuildHost(string[] args, Action<IServiceCollection>? configure = null)
     {
         var builder = Host.CreateApplicationBuilder(args);
 
@@ -148,6 +150,7 @@ public static class Program
         builder.Services.AddSingleton<AutoLaunchCoordinator>();
         builder.Services.AddSingleton<ChimeTrigger>();
 
+        configure?.Invoke(builder.Services);
         return builder.Build();
     }
 }

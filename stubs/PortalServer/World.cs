@@ -70,7 +70,8 @@ public sealed class World
     {
         Guid s1 = G(501), s2 = G(502);
         Members = [new(Ann, "Ann", true), new(Bob, "Bob", false)];
-        Seasons = [new(s1, "Season 1"), new(s2, "Season 2")];
+        // The current season first, as the portal lists it.
+        Seasons = [new(s2, "Season 2"), new(s1, "Season 1")];
         Servers = [new(G(601), "Muldraugh", s2, true, "Running", true, 100, 200),
                    new(G(602), "Knox Archive", s1, false, "Running", true, 32, null)];
         Accounts = [

@@ -4,7 +4,9 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Threading;
 using GaldaRia.App;
+using GaldaRia.App.Services;
 using GaldaRia.App.ViewModels;
+using GaldaRia.App.ViewModels.MainScreen;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Velopack;
@@ -41,8 +43,24 @@ public sealed class TestApp : App.App
 /// </summary>
 public abstract class AppTest : PortalTest
 {
+    /// <summary>The repository's stand-in opener (stubs/bin/xdg-open) goes first on PATH.</summary>
+    private static readonly string StubBin = Path.Combine(RepoRoot(), "stubs", "bin");
+
+    private static string RepoRoot()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "GaldaRia.sln"))) dir = dir.Parent!;
+        return dir.FullName;
+    }
+
+    private (string Prefix, (string, string)[] Settings) _started;
+
     protected Window Window { get; private set; } = null!;
     protected MainWindowViewModel Shell => Get<MainWindowViewModel>();
+    protected MainScreenViewModel Main => Get<MainScreenViewModel>();
+    /// <summary>How often the launcher asked to relaunch itself; tests record it instead.</summary>
+    protected int Relaunches { get; private set; }
+    protected string BrowserLog => Path.Combine(Home.Root, "browser.log");
 
     protected T Get<T>() where T : notnull => Program.AppHost.Services.GetRequiredService<T>();
 
@@ -54,9 +72,14 @@ public abstract class AppTest : PortalTest
         Environment.SetEnvironmentVariable("WL_Launcher__UpdateFeedUrl", new Uri(Stub.BaseAddress, "releases").ToString());
         foreach (var (key, value) in settings)
             Environment.SetEnvironmentVariable("WL_Launcher__" + key, value);
+        Environment.SetEnvironmentVariable("GALDARIA_BROWSER_LOG", BrowserLog);
+        if (!Environment.GetEnvironmentVariable("PATH")!.StartsWith(StubBin))
+            Environment.SetEnvironmentVariable("PATH", StubBin + ":" + Environment.GetEnvironmentVariable("PATH"));
+        _started = (prefix, settings);
         // As Main does: Velopack first, then the host, then the application's start-up.
         VelopackApp.Build().Run();
-        Program.AppHost = Program.BuildHost([]);
+        Program.AppHost = Program.BuildHost([], services =>
+            services.AddSingleton<IAppRestartService>(new Relaunch(() => Relaunches++)));
         await Program.AppHost.StartAsync();
 
         var desktop = (ClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
@@ -64,6 +87,25 @@ public abstract class AppTest : PortalTest
         Window = desktop.MainWindow!;
         Window.Show();
         await Until(() => Shell.Content is not null);
+    }
+
+    /// <summary>Closes the launcher and starts it again over the same home.</summary>
+    protected async Task RestartApp()
+    {
+        await StopApp();
+        await StartApp(_started.Prefix, _started.Settings);
+    }
+
+    /// <summary>Signs in from the login screen, approving the shown code for <paramref name="member"/>.</summary>
+    protected async Task SignInFromLoginScreen(string member = Ann)
+    {
+        var login = Get<LoginViewModel>();
+        // The stand-in opener visits the verification page as this member too.
+        Environment.SetEnvironmentVariable("GALDARIA_APPROVE_AS", member);
+        login.SignInCommand.Execute(null);
+        await Until(() => login.UserCode is not null);
+        await Control($"device/{login.UserCode}/approve?member={member}");
+        await Until(() => !login.IsPolling);
     }
 
     /// <summary>Runs the UI thread until <paramref name="done"/> holds, failing after the timeout.</summary>
@@ -85,6 +127,14 @@ public abstract class AppTest : PortalTest
 
     public override async Task DisposeAsync()
     {
+        await StopApp();
+        foreach (var key in new[] { "ApiBaseUrl", "ApiVersionPrefix", "UpdateFeedUrl", "JavaBundleDirectory" })
+            Environment.SetEnvironmentVariable("WL_Launcher__" + key, null);
+        await base.DisposeAsync();
+    }
+
+    private async Task StopApp()
+    {
         Window?.Close();
         Dispatcher.UIThread.RunJobs();
         if (Program.AppHost is { } host)
@@ -93,8 +143,10 @@ public abstract class AppTest : PortalTest
             host.Dispose();
             Program.AppHost = null!;
         }
-        foreach (var key in new[] { "ApiBaseUrl", "ApiVersionPrefix", "UpdateFeedUrl", "JavaBundleDirectory" })
-            Environment.SetEnvironmentVariable("WL_Launcher__" + key, null);
-        await base.DisposeAsync();
+    }
+
+    private sealed class Relaunch(Action record) : IAppRestartService
+    {
+        public void RelaunchAndExit() => record();
     }
 }

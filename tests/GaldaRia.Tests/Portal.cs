@@ -30,7 +30,7 @@ public abstract class PortalTest : IAsyncLifetime
     public const string Legacy = "/api/v1", Wlp = LauncherOptions.WlpApiPrefix, Ann = World.Ann, Bob = World.Bob;
     protected static Guid G(int n) => World.G(n);
 
-    private readonly TempHome _home = new();
+    protected readonly TempHome Home = new();
     private readonly List<ServiceProvider> _providers = [];
     private WebApplication _app = null!;
     protected readonly HttpClient Stub = new();
@@ -47,7 +47,7 @@ public abstract class PortalTest : IAsyncLifetime
         foreach (var sp in _providers) await sp.DisposeAsync();
         await _app.DisposeAsync();
         Stub.Dispose();
-        _home.Dispose();
+        Home.Dispose();
     }
 
     /// <summary>A launcher on the given contract; a second one over the same home is a restart.</summary>

@@ -18,7 +18,7 @@ public sealed class RosterTests : PortalTest
         Assert.Equal(("100000000000000001", "Ann", true, StaffAccessLevel.None), (me.DiscordId, me.Username, me.IsStaff, me.StaffAccessLevel));
         Assert.Null(me.Avatar);
         Assert.StartsWith(Stub.BaseAddress!.ToString(), me.AvatarUrl);
-        Assert.Equal(["Season 1", "Season 2"], seasons!.Select(s => s.Name));
+        Assert.Equal(["Season 2", "Season 1"], seasons!.Select(s => s.Name));
         var staff = players[0];
         Assert.Equal((G(101), "Ann (staff)", PlayerType.Staff, null), (staff.PlayerId, staff.Username, staff.Type, staff.CharacterImageUrl));
         var alice = players[1];

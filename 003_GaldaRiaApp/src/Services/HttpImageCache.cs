@@ -17,8 +17,10 @@ public sealed class HttpImageCache(
 {
     private readonly ConcurrentDictionary<string, Task<Bitmap?>> _cache = new();
 
+    /// <summary>Null for a row with no picture, so its caller starts no download.</summary>
     public string ResolveUrl(string pathOrUrl) =>
-        Uri.TryCreate(pathOrUrl, UriKind.Absolute, out var absolute) && absolute.Scheme is "http" or "https"
+        string.IsNullOrWhiteSpace(pathOrUrl) ? null!
+        : Uri.TryCreate(pathOrUrl, UriKind.Absolute, out var absolute) && absolute.Scheme is "http" or "https"
             ? absolute.ToString()
             : new Uri(new Uri(options.Value.ApiBaseUrl), pathOrUrl).ToString();
 
