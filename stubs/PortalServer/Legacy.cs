@@ -51,7 +51,9 @@ static class Legacy
         return Results.Json(new
         {
             inQueue = st == "queued", hasActiveSession = st is "joining" or "online" or "leaving", sessionState = st,
-            position = e?.Position ?? 0, joinAt = e?.JoinedAt, joinGameTime = st == "joining" ? e!.ExpiresAt : null,
+            // The launcher counts five minutes from joinGameTime.
+            position = e?.Position ?? 0, joinAt = e?.JoinedAt,
+            joinGameTime = st == "joining" ? e!.ExpiresAt?.AddMinutes(-5) : null,
             leaveGameTime = (DateTimeOffset?)null, didSwapFromPlayer = e?.DidSwap ?? false, didExtendLoginChance = e?.DidExtend ?? false,
             dropBacksUsedThisSession = e?.DropBacks ?? 0,
             selectedPlayer = a is null ? null : new

@@ -58,8 +58,9 @@ public abstract class AppTest : PortalTest
     protected Window Window { get; private set; } = null!;
     protected MainWindowViewModel Shell => Get<MainWindowViewModel>();
     protected MainScreenViewModel Main => Get<MainScreenViewModel>();
-    /// <summary>How often the launcher asked to relaunch itself; tests record it instead.</summary>
+    /// <summary>How often the launcher asked to relaunch itself, or to chime; tests record both instead.</summary>
     protected int Relaunches { get; private set; }
+    protected int Chimes { get; private set; }
     protected string BrowserLog => Path.Combine(Home.Root, "browser.log");
 
     protected T Get<T>() where T : notnull => Program.AppHost.Services.GetRequiredService<T>();
@@ -78,8 +79,9 @@ public abstract class AppTest : PortalTest
         _started = (prefix, settings);
         // As Main does: Velopack first, then the host, then the application's start-up.
         VelopackApp.Build().Run();
-        Program.AppHost = Program.BuildHost([], services =>
-            services.AddSingleton<IAppRestartService>(new Relaunch(() => Relaunches++)));
+        Program.AppHost = Program.BuildHost([], services => services
+            .AddSingleton<IAppRestartService>(new Record(() => Relaunches++))
+            .AddSingleton<IChimeService>(new Record(() => Chimes++)));
         await Program.AppHost.StartAsync();
 
         var desktop = (ClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
@@ -145,8 +147,9 @@ public abstract class AppTest : PortalTest
         }
     }
 
-    private sealed class Relaunch(Action record) : IAppRestartService
+    private sealed class Record(Action record) : IAppRestartService, IChimeService
     {
         public void RelaunchAndExit() => record();
+        public void PlayChime() => record();
     }
 }
