@@ -10,6 +10,7 @@ using GaldaRia.App.ViewModels.MainScreen;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Velopack;
+using Velopack.Locators;
 
 [assembly: AvaloniaTestApplication(typeof(GaldaRia.Tests.TestApp))]
 
@@ -62,6 +63,8 @@ public abstract class AppTest : PortalTest
     protected int Relaunches { get; private set; }
     protected int Chimes { get; private set; }
     protected string BrowserLog => Path.Combine(Home.Root, "browser.log");
+    /// <summary>Starts the launcher as a Velopack install rather than a build output.</summary>
+    protected bool Installed { get; set; }
 
     protected T Get<T>() where T : notnull => Program.AppHost.Services.GetRequiredService<T>();
 
@@ -77,8 +80,11 @@ public abstract class AppTest : PortalTest
         if (!Environment.GetEnvironmentVariable("PATH")!.StartsWith(StubBin))
             Environment.SetEnvironmentVariable("PATH", StubBin + ":" + Environment.GetEnvironmentVariable("PATH"));
         _started = (prefix, settings);
-        // As Main does: Velopack first, then the host, then the application's start-up.
-        VelopackApp.Build().Run();
+        // As Main does: Velopack first, then the host, then the application's start-up. An
+        // installed launcher is one whose locator Velopack gets from the test.
+        VelopackApp.Build().SetLocator(Installed
+            ? new TestVelopackLocator("GaldaRia", "0.1.0", Path.Combine(Home.Root, "packages"), null)
+            : VelopackLocator.CreateDefaultForPlatform()).Run();
         Program.AppHost = Program.BuildHost([], services => services
             .AddSingleton<IAppRestartService>(new Record(() => Relaunches++))
             .AddSingleton<IChimeService>(new Record(() => Chimes++)));
@@ -111,10 +117,12 @@ public abstract class AppTest : PortalTest
     }
 
     /// <summary>Runs the UI thread until <paramref name="done"/> holds, failing after the timeout.</summary>
-    protected static async Task Until(Func<bool> done, int seconds = 15)
+    protected static Task Until(Func<bool> done, int seconds = 15) => Until(() => Task.FromResult(done()), seconds);
+
+    protected static async Task Until(Func<Task<bool>> done, int seconds = 15)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!done())
+        while (!await done())
         {
             if (DateTime.UtcNow > end) throw new TimeoutException("The launcher did not get there in time.");
             Dispatcher.UIThread.RunJobs();
@@ -122,6 +130,13 @@ public abstract class AppTest : PortalTest
         }
         Dispatcher.UIThread.RunJobs();
     }
+
+    private static readonly List<Window> Opened = [];
+
+    static AppTest() => Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => Opened.Add(window));
+
+    /// <summary>The open window of type <typeparamref name="T"/>, if any.</summary>
+    protected static T? OpenWindow<T>() where T : Window => Opened.OfType<T>().LastOrDefault(window => window.IsVisible);
 
     /// <summary>The first control of type <typeparamref name="T"/> on screen in the main window.</summary>
     protected T? Find<T>() where T : Control =>

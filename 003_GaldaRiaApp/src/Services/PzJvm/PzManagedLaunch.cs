@@ -10,7 +10,7 @@ namespace GaldaRia.App.Services.PzJvm;
 /// </summary>
 public static class PzManagedLaunch
 {
-    private const string DefaultMainClass = "zombie.gameStates.MainScreenState";
+    private const string MainClass = "zombie.gameStates.MainScreenState";
 
     public static ProcessStartInfo CreateWindows(string gameDirectory, string[] arguments, int heapGiB, bool useG1) =>
         Create(gameDirectory, Path.Combine(gameDirectory, "jre64", "bin", "java.exe"), ';', arguments, heapGiB, useG1);
@@ -44,9 +44,7 @@ public static class PzManagedLaunch
             start.ArgumentList.Add(string.Join(separator, classpath));
         }
         // The process detector recognises the game by this main class among its arguments.
-        start.ArgumentList.Add(root.TryGetProperty("mainClass", out var main) && main.GetString() is { Length: > 0 } name
-            ? name.Replace('/', '.')
-            : DefaultMainClass);
+        start.ArgumentList.Add(MainClass);
         return start;
     }
 }
