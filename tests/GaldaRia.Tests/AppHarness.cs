@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -7,6 +8,8 @@ using GaldaRia.App;
 using GaldaRia.App.Services;
 using GaldaRia.App.ViewModels;
 using GaldaRia.App.ViewModels.MainScreen;
+using GaldaRia.Platform;
+using GaldaRia.Stubs.FakePzJava;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Velopack;
@@ -135,6 +138,31 @@ public abstract class AppTest : PortalTest
 
     static AppTest() => Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => Opened.Add(window));
 
+    /// <summary>
+    /// Lays out the stand-in game in this test's Steam library and the Java bundle beside it;
+    /// returns the bundle folder for <c>JavaBundleDirectory</c>.
+    /// </summary>
+    protected string LayOutGame()
+    {
+        var bundle = Path.Combine(Home.Root, "JavaBundle");
+        GameDir = Fixture.LayOut(Home.DataHome, bundle);
+        Environment.SetEnvironmentVariable("FAKE_PZ_READY_AFTER_MS", "300");
+        return bundle;
+    }
+
+    protected string GameDir { get; private set; } = null!;
+    protected static string GameIpc => Path.Combine(AppPaths.DataDir, "java", "client", "ipc");
+    protected static string[] Joins => File.Exists(Path.Combine(GameIpc, "joins.log"))
+        ? File.ReadAllLines(Path.Combine(GameIpc, "joins.log")) : [];
+
+    /// <summary>The stand-in games started from this test's home, with their command lines.</summary>
+    protected string[][] Games() => GameProcesses()
+        .Select(p => File.ReadAllText($"/proc/{p.Id}/cmdline").Split('\0', StringSplitOptions.RemoveEmptyEntries))
+        .ToArray();
+
+    private IEnumerable<Process> GameProcesses() => Process.GetProcessesByName("java")
+        .Where(p => File.ResolveLinkTarget($"/proc/{p.Id}/exe", false)?.FullName.StartsWith(Home.Root) == true);
+
     /// <summary>The open window of type <typeparamref name="T"/>, if any.</summary>
     protected static T? OpenWindow<T>() where T : Window => Opened.OfType<T>().LastOrDefault(window => window.IsVisible);
 
@@ -144,6 +172,7 @@ public abstract class AppTest : PortalTest
 
     public override async Task DisposeAsync()
     {
+        foreach (var game in GameProcesses()) game.Kill();
         await StopApp();
         foreach (var key in new[] { "ApiBaseUrl", "ApiVersionPrefix", "UpdateFeedUrl", "JavaBundleDirectory" })
             Environment.SetEnvironmentVariable("WL_Launcher__" + key, null);
