@@ -11,13 +11,6 @@ public sealed class AccountJobTests : AppTest
 {
     private AuthService Auth => Get<AuthService>();
 
-    private async Task SignedIn(string prefix = Wlp)
-    {
-        await StartApp(prefix);
-        await SignInFromLoginScreen();
-        await Until(() => Shell.Content is MainScreenViewModel);
-    }
-
     [AvaloniaFact]
     public async Task Sign_out_revokes_the_session_and_returns_to_the_login_screen()
     {

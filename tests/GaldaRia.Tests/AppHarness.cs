@@ -107,6 +107,14 @@ public abstract class AppTest : PortalTest
         await StartApp(_started.Prefix, _started.Settings);
     }
 
+    /// <summary>Starts the launcher and signs in as Ann, up to the main screen.</summary>
+    protected async Task SignedIn(string prefix = Wlp, params (string Key, string Value)[] settings)
+    {
+        await StartApp(prefix, settings);
+        await SignInFromLoginScreen();
+        await Until(() => Shell.Content is MainScreenViewModel);
+    }
+
     /// <summary>Signs in from the login screen, approving the shown code for <paramref name="member"/>.</summary>
     protected async Task SignInFromLoginScreen(string member = Ann)
     {

@@ -8,13 +8,6 @@ namespace GaldaRia.Tests;
 /// <summary>J16 my roster, J31 the game login, J32 online now, J33 search, J34 a character's profile.</summary>
 public sealed class CharacterJobTests : AppTest
 {
-    private async Task SignedIn(string prefix)
-    {
-        await StartApp(prefix);
-        await SignInFromLoginScreen();
-        await Until(() => Shell.Content is MainScreenViewModel);
-    }
-
     [AvaloniaTheory]
     [InlineData(Wlp)]
     [InlineData(Legacy)]

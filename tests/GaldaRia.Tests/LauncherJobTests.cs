@@ -20,13 +20,6 @@ namespace GaldaRia.Tests;
 /// </summary>
 public sealed class LauncherJobTests : AppTest
 {
-    private async Task SignedIn(string prefix = Wlp)
-    {
-        await StartApp(prefix);
-        await SignInFromLoginScreen();
-        await Until(() => Shell.Content is MainScreenViewModel);
-    }
-
     private static Color Accent => ((ISolidColorBrush)Application.Current!.Resources["AccentBrush"]!).Color;
 
     [AvaloniaFact]
@@ -73,9 +66,7 @@ public sealed class LauncherJobTests : AppTest
     public async Task Unreachable_feed_fails_the_check_until_dismissed()
     {
         Installed = true;
-        await StartApp(Wlp, ("UpdateFeedUrl", "http://127.0.0.1:9/releases"));
-        await SignInFromLoginScreen();
-        await Until(() => Shell.Content is MainScreenViewModel);
+        await SignedIn(Wlp, ("UpdateFeedUrl", "http://127.0.0.1:9/releases"));
 
         Main.CheckForLauncherUpdatesCommand.Execute(null);
 

@@ -14,9 +14,8 @@ public sealed class PlayJobTests : AppTest
 {
     private async Task SignedInWithGame()
     {
-        await StartApp(Wlp, ("JavaBundleDirectory", LayOutGame()));
-        await SignInFromLoginScreen();
-        await Until(() => Shell.Content is MainScreenViewModel && Main.CanJoin);
+        await SignedIn(Wlp, ("JavaBundleDirectory", LayOutGame()));
+        await Until(() => Main.CanJoin);
     }
 
     private async Task ReadyEntry()

@@ -10,12 +10,10 @@ public sealed class QueueJobTests : AppTest
 {
     private async Task ReadyToJoin(string prefix)
     {
-        await StartApp(prefix);
-        await SignInFromLoginScreen();
+        await SignedIn(prefix);
         // The first poll has landed: the older contract's poll does not drop replies that a queue
         // action has overtaken.
-        await Until(() => Shell.Content is MainScreenViewModel && Main.CanJoin
-                          && (prefix == Wlp ? Main.Queue.HasQueueSnapshot : Main.Server.HasSummary));
+        await Until(() => Main.CanJoin && (prefix == Wlp ? Main.Queue.HasQueueSnapshot : Main.Server.HasSummary));
     }
 
     private Task Advance() => Control($"queue/{Ann}/advance");
