@@ -2,6 +2,7 @@
 // of it), used for tests and tries. This file: start-up, device flow and tokens, images, the
 // update feed and the /__stub/ control surface the launcher never calls.
 using System.Security.Cryptography;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace GaldaRia.Stubs.PortalServer;
@@ -53,8 +54,17 @@ public static class Portal
         Wlp.Map(app, w);
         MapControl(app, w);
         app.MapGet("/images/{**rest}", () => Results.Bytes(Png, "image/png"));
-        // Update feed: never an update.
-        app.MapGet("/releases/releases.{channel}.json", (string channel) => Results.Text("""{"Assets":[]}""", "application/json"));
+        // Update feed: each published release as a full package, in the form Velopack reads. The
+        // stand-in holds no package file, so downloading one answers 404.
+        app.MapGet("/releases/releases.{channel}.json", (string channel) =>
+        {
+            lock (w)
+                return Results.Json(new { Assets = w.Releases.Select(r => new
+                {
+                    PackageId = "GaldaRia", r.Version, Type = "Full", FileName = $"GaldaRia-{r.Version}-full.nupkg",
+                    NotesMarkdown = r.Notes
+                }) }, new JsonSerializerOptions());
+        });
         return app;
     }
 
@@ -192,6 +202,7 @@ public static class Portal
                 return Results.Json(w.Servers);
             }
         });
+        s.MapPost("/releases", (string version, string? notes) => { lock (w) w.Releases.Add((version, notes ?? "")); return Results.Ok(); });
         s.MapGet("/requests", () => { lock (w) return Results.Json(w.Log.ToArray()); });
         s.MapPost("/reset", () => { lock (w) w.Reset(); return Results.Ok(); });
     }

@@ -59,13 +59,15 @@ public sealed class World
     public List<Req> Log = [];
     public int Lifetime = 3600;
     public bool SlowDown;
+    // Published launcher releases: (version, notes), as the update feed lists them.
+    public List<(string Version, string Notes)> Releases = [];
 
     public World() => Reset();
 
     // Fixed ids, so tests and tries can name seeds: G(101) etc.
     public static Guid G(int n) => Guid.Parse($"00000000-0000-4000-8000-{n:D12}");
 
-    // Back to the seed: two members, two seasons, two servers, five logins, no queue.
+    // Back to the seed: two members, two seasons, two servers, five logins, no queue, no release.
     public void Reset()
     {
         Guid s1 = G(501), s2 = G(502);
@@ -86,7 +88,7 @@ public sealed class World
             new(G(105), Bob, "Bruno Hale", "bob_bruno", "bruno-pass",
                 new(G(204), "Bruno Hale", "pendingReview", s2, "Typical", "he/him", 0, new(1990, 1, 1), 190, false, null)),
         ];
-        Queue = []; Devices = []; Access = []; Refresh = []; Log = [];
+        Queue = []; Devices = []; Access = []; Refresh = []; Log = []; Releases = [];
         Lifetime = 3600; SlowDown = false;
     }
 

@@ -5,11 +5,9 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Media;
 using GaldaRia.App.Services;
 using GaldaRia.App.Services.Diagnostics;
-using GaldaRia.App.Services.Update;
 using GaldaRia.App.ViewModels;
 using GaldaRia.App.Views;
 using GaldaRia.Platform;
-using Velopack;
 using Xunit;
 
 namespace GaldaRia.Tests;
@@ -77,22 +75,24 @@ public sealed class LauncherJobTests : AppTest
     }
 
     [AvaloniaFact]
-    public async Task Update_prompt_reports_a_failed_download_and_closes_on_later()
+    public async Task Published_update_is_offered_at_start_and_on_request_and_reports_a_failed_download()
     {
         Installed = true;
-        await StartApp();
-        var prompt = Get<UpdatePromptViewModel>();
-        var asset = new VelopackAsset { PackageId = "GaldaRia", Version = SemanticVersion.Parse("0.2.0"), FileName = "GaldaRia-0.2.0-full.nupkg", Type = VelopackAssetType.Full };
-        prompt.SetUpdate(new AvailableUpdate("0.2.0", null, new UpdateInfo(asset, false)));
-        var window = new UpdatePromptWindow { DataContext = prompt };
-        window.Show();
-        Assert.Equal("A new version of GaldaRia is available.", prompt.Notes);
+        await Control("releases?version=0.2.0&notes=Faster%20queue.");
+        await SignedIn();
 
+        await Until(() => OpenWindow<UpdatePromptWindow>() is not null);
+        var prompt = (UpdatePromptViewModel)OpenWindow<UpdatePromptWindow>()!.DataContext!;
+        Assert.Equal(("0.2.0", "Faster queue."), (prompt.Version, prompt.Notes));
         prompt.InstallCommand.Execute(null);
         await Until(() => prompt is { ErrorMessage: not null, IsDownloading: false });
-
         prompt.SkipCommand.Execute(null);
-        Assert.False(window.IsVisible);
+        Assert.Null(OpenWindow<UpdatePromptWindow>());
+
+        Main.CheckForLauncherUpdatesCommand.Execute(null);
+
+        await Until(() => OpenWindow<UpdatePromptWindow>() is not null);
+        Assert.Contains("Update available: 0.2.0", Main.OperationStatus.Log);
     }
 
     [AvaloniaFact]

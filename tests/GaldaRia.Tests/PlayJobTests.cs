@@ -99,23 +99,16 @@ public sealed class PlayJobTests : AppTest
     [AvaloniaFact]
     public async Task Project_pal_opens_in_the_browser_on_request_and_after_each_join()
     {
-        var pal = Path.Combine(AppContext.BaseDirectory, "ProjectPal");
-        Directory.CreateDirectory(pal);
-        File.WriteAllText(Path.Combine(pal, "index.html"), "<html></html>");
-        try
-        {
-            await SignedInWithGame();
-            Main.Launch.AutoLaunchProjectPal = true;
-            await ReadyEntry();
-            Main.LaunchGameCommand.Execute(null);
-            await Until(() => File.ReadAllLines(BrowserLog).Count(line => line.Contains("/#ipcPort=")) == 1, 30);
+        await SignedInWithGame();
+        Main.Launch.AutoLaunchProjectPal = true;
+        await ReadyEntry();
+        Main.LaunchGameCommand.Execute(null);
+        await Until(() => File.ReadAllLines(BrowserLog).Count(line => line.Contains("/#ipcPort=")) == 1, 30);
 
-            Main.Launch.OpenProjectPalCommand.Execute(null);
+        Main.Launch.OpenProjectPalCommand.Execute(null);
 
-            await Until(() => File.ReadAllLines(BrowserLog).Count(line => line.Contains("/#ipcPort=")) == 2);
-            Assert.Matches(@"^http://127\.0\.0\.1:\d+/#ipcPort=\d+&ticket=[A-Za-z0-9_-]{43}$", File.ReadAllLines(BrowserLog)[^1]);
-        }
-        finally { Directory.Delete(pal, recursive: true); }
+        await Until(() => File.ReadAllLines(BrowserLog).Count(line => line.Contains("/#ipcPort=")) == 2);
+        Assert.Matches(@"^http://127\.0\.0\.1:\d+/#ipcPort=\d+&ticket=[A-Za-z0-9_-]{43}$", File.ReadAllLines(BrowserLog)[^1]);
     }
 
     [AvaloniaFact]
