@@ -13,6 +13,9 @@ public static class Portal
     public static readonly byte[] Png = Convert.FromBase64String(
         "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==");
 
+    // The update feed keeps Velopack's own property names (no camelCase), made once for every request.
+    static readonly JsonSerializerOptions Feed = new();
+
     // Port from the first argument or <c>--port N</c>; 5101 by default.
     public static void Main(string[] args)
     {
@@ -63,7 +66,7 @@ public static class Portal
                 {
                     PackageId = "GaldaRia", r.Version, Type = "Full", FileName = $"GaldaRia-{r.Version}-full.nupkg",
                     NotesMarkdown = r.Notes
-                }) }, new JsonSerializerOptions());
+                }) }, Feed);
         });
         return app;
     }
