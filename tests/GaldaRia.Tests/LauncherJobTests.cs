@@ -1,8 +1,12 @@
 using System.IO.Compression;
 using System.Text.Json;
 using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Media;
+using Avalonia.VisualTree;
 using GaldaRia.App.Services;
 using GaldaRia.App.Services.Diagnostics;
 using GaldaRia.App.ViewModels;
@@ -82,12 +86,20 @@ public sealed class LauncherJobTests : AppTest
         await SignedIn();
 
         await Until(() => OpenWindow<UpdatePromptWindow>() is not null);
-        var prompt = (UpdatePromptViewModel)OpenWindow<UpdatePromptWindow>()!.DataContext!;
+        var window = OpenWindow<UpdatePromptWindow>()!;
+        var prompt = (UpdatePromptViewModel)window.DataContext!;
         Assert.Equal(("0.2.0", "Faster queue."), (prompt.Version, prompt.Notes));
         prompt.InstallCommand.Execute(null);
         await Until(() => prompt is { ErrorMessage: not null, IsDownloading: false });
-        prompt.SkipCommand.Execute(null);
-        Assert.Null(OpenWindow<UpdatePromptWindow>());
+
+        // The error shows beside the buttons and leaves "Later" inside the window, to be pressed.
+        window.UpdateLayout();
+        var later = window.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, "Later"));
+        var placed = new Rect(later.TranslatePoint(default, window)!.Value, later.Bounds.Size);
+        Assert.True(new Rect(window.ClientSize).Contains(placed), $"Later at {placed} is outside {window.ClientSize}.");
+        window.MouseDown(placed.Center, MouseButton.Left);
+        window.MouseUp(placed.Center, MouseButton.Left);
+        await Until(() => OpenWindow<UpdatePromptWindow>() is null);
 
         Main.CheckForLauncherUpdatesCommand.Execute(null);
 
