@@ -42,7 +42,7 @@ public sealed class AccountIndexStore(ILogger<AccountIndexStore> log) : IAccount
                 // empty index rather than a null result.
                 return JsonSerializer.Deserialize<AccountIndexFile>(json, Options) ?? new AccountIndexFile();
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 // A corrupt or unreadable index is logged and treated as empty; the next save then
                 // overwrites it.

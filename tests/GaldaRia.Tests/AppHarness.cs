@@ -71,6 +71,12 @@ public abstract class AppTest : PortalTest
 
     protected T Get<T>() where T : notnull => Program.AppHost.Services.GetRequiredService<T>();
 
+    /// <summary>Property changes that a watched view model raised off the UI thread; the shell is watched from its start.</summary>
+    protected List<string?> OffUiThread { get; } = [];
+
+    protected void WatchThread(System.ComponentModel.INotifyPropertyChanged vm) =>
+        vm.PropertyChanged += (_, e) => { if (!Dispatcher.UIThread.CheckAccess()) OffUiThread.Add(e.PropertyName); };
+
     /// <summary>Starts the launcher and waits until its first page is up.</summary>
     protected async Task StartApp(string prefix = Wlp, params (string Key, string Value)[] settings)
     {
@@ -94,6 +100,7 @@ public abstract class AppTest : PortalTest
         await Program.AppHost.StartAsync();
 
         var desktop = (ClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
+        WatchThread(Shell);
         Application.Current.OnFrameworkInitializationCompleted();
         Window = desktop.MainWindow!;
         Window.Show();

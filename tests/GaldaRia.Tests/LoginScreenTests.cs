@@ -13,11 +13,13 @@ public sealed class LoginScreenTests : AppTest
     public async Task Device_code_sign_in_opens_the_address_and_lands_on_the_main_screen()
     {
         await StartApp();
+        WatchThread(Get<LoginViewModel>());
         await SignInFromLoginScreen();
 
         await Until(() => Shell.Content is MainScreenViewModel && Find<MainScreenView>() is not null);
         Assert.Contains("/device?user_code=", File.ReadAllText(BrowserLog));
         Assert.Single(Get<AuthService>().ListAccounts());
+        Assert.Empty(OffUiThread);
     }
 
     [AvaloniaFact]
@@ -66,6 +68,7 @@ public sealed class LoginScreenTests : AppTest
         await RestartApp();
 
         await Until(() => Shell.Content is MainScreenViewModel && Main.Account.User?.Username == "Ann");
+        Assert.Empty(OffUiThread);
     }
 
     [AvaloniaFact]

@@ -35,7 +35,9 @@ public sealed class AuthClient
         // or an unparsable body, falls through to the generic ApiException.
         if (resp.StatusCode == HttpStatusCode.BadRequest)
         {
-            var err = await resp.Content.ReadFromJsonAsync<OAuthError>(ct).ConfigureAwait(false);
+            OAuthError? err = null;
+            try { err = await resp.Content.ReadFromJsonAsync<OAuthError>(ct).ConfigureAwait(false); }
+            catch (System.Text.Json.JsonException) { }
             if (err?.Error == "invalid_grant")
                 throw new RefreshChainRevokedException();
         }

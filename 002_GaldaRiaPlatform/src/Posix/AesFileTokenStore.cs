@@ -44,7 +44,7 @@ public sealed class AesFileTokenStore : ITokenStore
             aes.Decrypt(nonce, ct2, tag, pt);
             return TokenStoreSerialization.Deserialize(pt);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _log.LogWarning(ex, "Failed to load token store for account {AccountId}; treating as signed-out.", accountId);
             return null;

@@ -37,7 +37,7 @@ public sealed class DpapiTokenStore(ILogger<DpapiTokenStore> log) : ITokenStore
             var plain = ProtectedData.Unprotect(blob, Entropy, DataProtectionScope.CurrentUser);
             return TokenStoreSerialization.Deserialize(plain);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _log.LogWarning(ex, "Failed to load token store for account {AccountId}; treating as signed-out.", accountId);
             return null;

@@ -91,7 +91,7 @@ public partial class LoginViewModel : ViewModelBase
                     try { _browser.Open(code.VerificationUriComplete); }
                     catch (Exception ex) { _log.LogWarning(ex, "Failed to open browser; user must copy URL manually."); }
                 });
-            }, _cts.Token).ConfigureAwait(false);
+            }, _cts.Token);
 
             // Coming out of AddAccountMode means the user just added a different account.
             // Restart so the launcher boots fresh on the new account.

@@ -451,7 +451,8 @@ public partial class MainScreenViewModel : ViewModelBase
         _pollCts = null;
         _pollTask = null;
         // Cached queue, server, column and roster data are cleared only for WLP; the legacy flow
-        // keeps them until the next poll overwrites them.
+        // keeps them until the next poll overwrites them, which the reset anchors make the first.
+        _lastQueueOverview = _lastQueueMe = _lastServerStatus = DateTime.MinValue;
         if (UsesWlp)
         {
             Queue.Reset();

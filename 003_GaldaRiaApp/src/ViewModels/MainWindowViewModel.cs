@@ -55,9 +55,9 @@ public partial class MainWindowViewModel : ViewModelBase
     {
         // A failed token load is logged and treated as signed out, so startup still reaches the
         // login screen.
-        try { await _auth.LoadFromStoreAsync().ConfigureAwait(false); }
+        try { await _auth.LoadFromStoreAsync(); }
         catch (Exception ex) { _log.LogWarning(ex, "Token store load failed."); }
-        // Runs after ConfigureAwait(false), so this may set Content off the UI thread.
+        // Resumes on the UI thread, which sets Content.
         ApplyAuthState(_auth.IsSignedIn);
 
         // The dialog is posted to the UI thread; the game preparation and update check below run

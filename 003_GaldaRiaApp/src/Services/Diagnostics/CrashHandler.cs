@@ -81,7 +81,16 @@ public static class CrashHandler
                 Dispatcher.UIThread.Post(() => ShowDialog(report, done));
                 // Bounded so a dialog that never signals cannot wedge the
                 // process; the exit follows regardless.
-                done.Wait(TimeSpan.FromMinutes(5));
+                if (Dispatcher.UIThread.CheckAccess())
+                {
+                    // The UI thread cannot wait on its own queue, so it runs the queue until the
+                    // dialog signals.
+                    using var stop = new CancellationTokenSource();
+                    _ = Task.Run(() => { done.Wait(TimeSpan.FromMinutes(5)); stop.Cancel(); });
+                    Dispatcher.UIThread.MainLoop(stop.Token);
+                }
+                else
+                    done.Wait(TimeSpan.FromMinutes(5));
                 Environment.Exit(1);
                 return;
             }

@@ -107,10 +107,12 @@ internal static class LegacyNecroidMigration
             using var fileStream = File.OpenRead(path);
             string current = Convert.ToHexString(SHA256.HashData(fileStream));
             string? original = entry.TryGetProperty("originalSha256", out JsonElement value) ? value.GetString() : null;
-            // A file matching either the written hash or the original hash counts as owned; any
-            // third content stops the whole migration.
-            if (!current.Equals(entry.GetProperty("writtenSha256").GetString(), StringComparison.OrdinalIgnoreCase)
-                && !current.Equals(original, StringComparison.OrdinalIgnoreCase))
+            // A file matching the written hash counts as owned; one matching the original hash is
+            // already the game's own class again and stays; any third content stops the whole
+            // migration.
+            if (current.Equals(original, StringComparison.OrdinalIgnoreCase))
+                continue;
+            if (!current.Equals(entry.GetProperty("writtenSha256").GetString(), StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException($"A Necroid-managed class has changed: {rel}. Restore the clean Build 42 files before retrying.");
             files.Add(path);
         }

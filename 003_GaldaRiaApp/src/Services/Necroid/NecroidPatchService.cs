@@ -172,7 +172,8 @@ public sealed class NecroidPatchService : IPatchService
                         succeeded = false;
                 }
             }
-            catch (OperationCanceledException) { /* shutdown */ }
+            // A cancelled check is incomplete, so it does not count as a check for the interval.
+            catch (OperationCanceledException) { succeeded = false; /* shutdown */ }
             catch (Exception ex)
             {
                 succeeded = false;

@@ -8,7 +8,7 @@ public interface IOperationStatusService
     string? Title { get; }
     string? Status { get; }
     /// <summary>
-    /// Progress is a 0–100 percentage as given to SetProgress; null means indeterminate.
+    /// Progress is a 0–1 fraction as given to SetProgress; null means indeterminate.
     /// </summary>
     double? Progress { get; }
 
@@ -24,7 +24,7 @@ public interface IOperationStatusService
     void Start(string title, bool hasDetails = false);
     void SetStatus(string status);
 
-    /// <summary>Percentage 0–100, or null for indeterminate.</summary>
+    /// <summary>Fraction 0–1 (the status bar shows it as a percentage), or null for indeterminate.</summary>
     void SetProgress(double? value);
 
     void Append(string line);

@@ -12,7 +12,7 @@ public static class PzProfileRecommender
     };
 
     private static bool RequiresPreTouch(PzProfile p, int ramGb, bool isSsd) =>
-        PzProfileCatalog.Materialize(p, ramGb, true).AlwaysPreTouch;
+        PzProfileCatalog.Materialize(p, ramGb, isSsd).AlwaysPreTouch;
 
     private static PzProfile DowngradeOnce(PzProfile p) => p switch
     {
@@ -42,7 +42,7 @@ public static class PzProfileRecommender
             p = DowngradeOnce(p);
 
         // Only runs on non-SSD machines, and downgrades only if the chosen profile pre-touches
-        // even when materialized as on SSD; with the current catalog that is just Ultra.
+        // even when materialized as on a non-SSD drive; with the current catalog that is just Ultra.
         if (!isSsd && RequiresPreTouch(p, ramGb, isSsd: false))
             p = DowngradeOnce(p);
 

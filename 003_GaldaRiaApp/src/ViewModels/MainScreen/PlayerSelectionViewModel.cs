@@ -136,7 +136,7 @@ public partial class PlayerSelectionViewModel : ViewModelBase
                 RebuildPlayers(queueState);
             });
         }
-        catch (OperationCanceledException) { }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
         catch (Exception ex)
         {
             _log.LogError(ex, "Player list load failed.");

@@ -440,6 +440,7 @@ public partial class QueueActionsViewModel : ViewModelBase
     partial void OnQueueConnectionErrorChanged(string? value)
     {
         NotifyJoinEligibility();
+        OnPropertyChanged(nameof(IsReadyToLaunch));
         OnPropertyChanged(nameof(CanJoinOrRejoinGame));
         OnPropertyChanged(nameof(CanExtendLogin));
         OnPropertyChanged(nameof(CanDropBack));
@@ -560,6 +561,7 @@ public partial class QueueActionsViewModel : ViewModelBase
         if (e.PropertyName != "SelectedPlayer") return;
         UpdateDestinations();
         NotifyJoinEligibility();
+        OnPropertyChanged(nameof(IsIdle));
         OnPropertyChanged(nameof(CanSwap));
         SwapCommand.NotifyCanExecuteChanged();
     }
