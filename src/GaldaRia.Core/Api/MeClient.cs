@@ -7,7 +7,7 @@ using GaldaRia.Core.Models;
 
 namespace GaldaRia.Core.Api;
 
-/// <summary>Read-only members-self queries (V2.1d); routes toward /api/launcher/v1 when Wasteland Link Package is enabled.</summary>
+/// <summary>Read-only members-self queries; routes toward /api/launcher/v1 when Wasteland Link Package is enabled.</summary>
 public sealed class MeClient
 {
 	public const string HttpClientName = "Authed";
@@ -33,7 +33,7 @@ public sealed class MeClient
 		// with None and false.
 		return m is null
 			? null
-			: new Me(m.DiscordUserId, m.DisplayName, (string?)null, m.IsStaff, StaffAccessLevel.None, false, false, m.AvatarUrl);
+			: new Me(m.DiscordUserId, m.DisplayName, null, m.IsStaff, StaffAccessLevel.None, false, false, m.AvatarUrl);
 	}
 
 	public async Task<Player[]> GetPlayersAsync(CancellationToken ct = default)

@@ -5,9 +5,9 @@ namespace GaldaRia.Core.Auth;
 
 public sealed record AccountRecord(
     string Id,
-    string DiscordId,
-    string DisplayName,
-    string AvatarHash,
+    string? DiscordId,
+    string? DisplayName,
+    string? AvatarHash,
     DateTimeOffset AddedAt
 );
 

@@ -6,9 +6,9 @@ namespace GaldaRia.Core.Models;
 public sealed record Me(
     string DiscordId,
     string Username,
-    string Avatar,
+    string? Avatar,
     bool IsStaff,
     StaffAccessLevel StaffAccessLevel,
     bool IsBanned,
     bool IsRestricted,
-    string AvatarUrl = null);
+    string? AvatarUrl = null);

@@ -1,5 +1,3 @@
-using GaldaRia.Core.Models;
-
 namespace GaldaRia.Core.Models
 {
     /// <summary>
