@@ -2,12 +2,7 @@ using Microsoft.Extensions.Logging;
 using System.Security.Cryptography;
 using GaldaRia.Core.Auth;
 
-
 namespace GaldaRia.Platform.Posix;
-
-
-
-
 
 /// <summary>
 /// Token files are laid out as a 12-byte nonce, then a 16-byte tag, then ciphertext of the same
@@ -37,12 +32,12 @@ public sealed class AesFileTokenStore : ITokenStore
             var key = await GetOrCreateKeyAsync(ct).ConfigureAwait(false);
             var nonce = blob.AsSpan(0, NonceSize).ToArray();
             var tag = blob.AsSpan(NonceSize, TagSize).ToArray();
-            var ct2 = blob.AsSpan(NonceSize + TagSize).ToArray();
+            var cipher = blob.AsSpan(NonceSize + TagSize).ToArray();
 
-            var pt = new byte[ct2.Length];
+            var plain = new byte[cipher.Length];
             using var aes = new AesGcm(key, TagSize);
-            aes.Decrypt(nonce, ct2, tag, pt);
-            return TokenStoreSerialization.Deserialize(pt);
+            aes.Decrypt(nonce, cipher, tag, plain);
+            return TokenStoreSerialization.Deserialize(plain);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {

@@ -2,12 +2,7 @@ using System.Diagnostics;
 using System.Runtime.Versioning;
 using System.Text.RegularExpressions;
 
-
 namespace GaldaRia.Platform.Posix;
-
-
-
-
 
 [SupportedOSPlatform("linux")]
 public sealed partial class LinuxSteamPz : IPzProcessDetector
@@ -44,8 +39,7 @@ public sealed partial class LinuxSteamPz : IPzProcessDetector
         var appDirs = steamRoots
             .Where(Directory.Exists)
             .Select(root => Path.Combine(root, "steamapps"))
-            .SelectMany(apps => new[] { Path.Combine(apps, "libraryfolders.vdf") }
-                .SelectMany(f => SteamValues(f, "path"))
+            .SelectMany(apps => SteamValues(Path.Combine(apps, "libraryfolders.vdf"), "path")
                 .Where(Path.IsPathFullyQualified)
                 .Select(path => Path.Combine(path, "steamapps"))
                 .Prepend(apps))
@@ -62,13 +56,13 @@ public sealed partial class LinuxSteamPz : IPzProcessDetector
             var common = Path.Combine(appsDir, "common", name);
             // The game may sit directly in the install folder or one level down in projectzomboid;
             // the first is used when the jar is found there.
-            var build42Style = File.Exists(Path.Combine(common, GameJar)) ? common : Path.Combine(common, "projectzomboid");
+            var gameDirectory = File.Exists(Path.Combine(common, GameJar)) ? common : Path.Combine(common, "projectzomboid");
             // A folder only counts when the jar, the bundled java and ProjectZomboid64.json are
             // all present.
-            if (File.Exists(Path.Combine(build42Style, GameJar)) &&
-                File.Exists(Path.Combine(build42Style, "jre64", "bin", "java")) &&
-                File.Exists(Path.Combine(build42Style, "ProjectZomboid64.json")))
-                return build42Style;
+            if (File.Exists(Path.Combine(gameDirectory, GameJar)) &&
+                File.Exists(Path.Combine(gameDirectory, "jre64", "bin", "java")) &&
+                File.Exists(Path.Combine(gameDirectory, "ProjectZomboid64.json")))
+                return gameDirectory;
         }
         return null;
     }
