@@ -113,8 +113,7 @@ public partial class CollectDebugLogsViewModel(IDebugLogCollector collector, ISh
         {
             // ConfigureAwait(true) resumes on the captured context, so the bound properties below
             // are set on the UI thread.
-            var path = await collector.CreateZipAsync(selected).ConfigureAwait(true);
-            ZipPath = path;
+            ZipPath = await collector.CreateZipAsync(selected).ConfigureAwait(true);
             Phase = CollectDebugLogsPhase.Done;
             StatusMessage = "Bundle created.";
         }

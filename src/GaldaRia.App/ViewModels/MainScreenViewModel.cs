@@ -70,7 +70,7 @@ public partial class MainScreenViewModel : ViewModelBase
     public OperationStatusViewModel OperationStatus { get; }
     public JavaModsViewModel JavaMods { get; }
 
-    // ── Player roster + selection — delegates to RosterViewModel ──
+    // ── Player roster + selection — delegates to PlayerSelectionViewModel ──
     public ObservableCollection<PlayerVm> Players => Roster.Players;
 
     public PlayerVm? SelectedPlayer
@@ -263,7 +263,7 @@ public partial class MainScreenViewModel : ViewModelBase
     /// </summary>
     public PzJvmSettingsViewModel JvmSettings { get; }
 
-    /// <summary>Font scale + accent color. Bound by settings + appearance windows.</summary>
+    /// <summary>Theme picker. Bound by the settings panel.</summary>
     public AppearanceSettingsViewModel Appearance { get; }
 
     public bool CanExtendLogin => Queue.CanExtendLogin;

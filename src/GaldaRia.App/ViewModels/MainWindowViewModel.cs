@@ -208,7 +208,7 @@ public partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// The result is cast to ViewModelBase without a null check, so an unregistered T fails here.
+    /// The result is cast to ViewModelBase without a null check, so an unregistered T gives null.
     /// </summary>
     private ViewModelBase Get<T>() where T : ViewModelBase
         => (ViewModelBase)_sp.GetService(typeof(T))!;

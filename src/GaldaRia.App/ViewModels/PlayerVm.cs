@@ -133,10 +133,7 @@ public partial class PlayerVm : ObservableObject
     /// <summary>Whether details have been loaded yet -- guards the card against null.</summary>
     public bool HasDetail => Detail is not null;
 
-    /// <summary>
-    /// Uses the same em dash as the "—" literals elsewhere, written as an escape.
-    /// </summary>
-    public string PronounsText => Detail?.Pronouns ?? "\u2014";
+    public string PronounsText => Detail?.Pronouns ?? "—";
     public string AgeText => Detail?.Age?.ToString() ?? "Unknown";
 
     /// <summary>cm is the source of truth (Detail.HeightCm); feet+inches is a
@@ -331,7 +328,7 @@ public partial class PlayerVm : ObservableObject
         if (url is not null) _ = LoadAvatarAsync(images, url);
     }
 
-    private async System.Threading.Tasks.Task LoadAvatarAsync(IImageCache images, string url)
+    private async Task LoadAvatarAsync(IImageCache images, string url)
     {
         // ConfigureAwait(false) lets the rest of this method run off the UI thread, so Avatar is
         // set through Dispatcher.UIThread.Post rather than directly; a null bitmap leaves Avatar

@@ -67,9 +67,7 @@ public partial class PzJvmConsentViewModel : ViewModelBase
 
         this.ProfileDisplay = profile.DisplayName;
         this.SystemRamDisplay = $"{snapshot.SystemRamGb} GB · {snapshot.CpuThreads} threads";
-        this.HeapDisplay = profile.InitialHeapGb == profile.MaxHeapGb
-            ? $"-Xms{profile.InitialHeapGb}g / -Xmx{profile.MaxHeapGb}g"
-            : $"-Xms{profile.InitialHeapGb}g / -Xmx{profile.MaxHeapGb}g";
+        this.HeapDisplay = $"-Xms{profile.InitialHeapGb}g / -Xmx{profile.MaxHeapGb}g";
         this.GcDisplay = profile.Gc switch
         {
             PzGc.G1GC => "G1GC",

@@ -18,10 +18,10 @@ public sealed class PzJvmSettingsViewModel : ViewModelBase
 
         // The Automatic label shows the size the automatic choice resolves to on this machine's
         // installed memory.
-        var autoFloor = PzHeap.Resolve(null, PzMemory.InstalledGiB);
+        var autoHeapGiB = PzHeap.Resolve(null, PzMemory.InstalledGiB);
         HeapOptions =
         [
-            new HeapOption(null, $"Automatic ({autoFloor} GiB)"),
+            new HeapOption(null, $"Automatic ({autoHeapGiB} GiB)"),
             new HeapOption(4, "4 GiB · Low memory"),
             new HeapOption(6, "6 GiB · Recommended for most PCs"),
             new HeapOption(8, "8 GiB · Extra headroom"),

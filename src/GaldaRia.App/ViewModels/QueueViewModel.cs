@@ -102,13 +102,13 @@ public partial class QueueViewModel : ViewModelBase
         QueueState.SelectedPlayer is { IsCreated: true };
 
     public string DropBacksUsedText =>
-        ServerStatus is { MaxDropBacksPerSession: > 0 } desc && QueueState is not null
-            ? $"Drop-backs used: {QueueState.DropBacksUsedThisSession}/{desc.MaxDropBacksPerSession}"
+        ServerStatus is { MaxDropBacksPerSession: > 0 } status && QueueState is not null
+            ? $"Drop-backs used: {QueueState.DropBacksUsedThisSession}/{status.MaxDropBacksPerSession}"
             : string.Empty;
 
     public string DropBackButtonText =>
-        ServerStatus is { DropBackMinutes: > 0 } desc
-            ? $"Drop back ({desc.DropBackMinutes} min)"
+        ServerStatus is { DropBackMinutes: > 0 } status
+            ? $"Drop back ({status.DropBackMinutes} min)"
             : "Drop back";
 
     public QueueViewModel(

@@ -58,8 +58,7 @@ public sealed class RollingFileLoggerProvider : ILoggerProvider
                 // respect to each other.
                 EnsureWriter();
                 if (_writer is null) return;
-                var line = Format(category, level, eventId, message, ex);
-                _writer.WriteLine(line);
+                _writer.WriteLine(Format(category, level, eventId, message, ex));
             }
         }
         catch { /* logging must never throw */ }
@@ -137,7 +136,7 @@ public sealed class RollingFileLoggerProvider : ILoggerProvider
 
         private sealed class NullScope : IDisposable
         {
-            public static readonly RollingFileLogger.NullScope Instance = new();
+            public static readonly NullScope Instance = new();
             public void Dispose() { }
         }
     }

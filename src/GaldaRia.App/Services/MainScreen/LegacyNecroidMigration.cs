@@ -24,7 +24,7 @@ internal static class LegacyNecroidMigration
     public static int RemoveFromBuild42(string gameDirectory, CancellationToken ct)
     {
         string workspace = Path.Combine(gameDirectory, "necroid");
-        string secured = Path.Combine(gameDirectory, RetiredWorkspace);
+        string retired = Path.Combine(gameDirectory, RetiredWorkspace);
         int removed = 0;
         if (Directory.Exists(workspace))
         {
@@ -38,8 +38,8 @@ internal static class LegacyNecroidMigration
             }
             // Clears any leftover retired folder from an earlier run, because the move below needs
             // its target name free.
-            DeleteDirectory(secured);
-            Directory.Move(workspace, secured);
+            DeleteDirectory(retired);
+            Directory.Move(workspace, retired);
         }
         return removed;
     }

@@ -107,8 +107,8 @@ internal sealed class PzJoinIpc : IDisposable
             ["username"] = username,
             ["password"] = password,
         };
-        if (travelId is { } replacedServerTravel)
-            p["travelId"] = replacedServerTravel;
+        if (travelId is { } id)
+            p["travelId"] = id;
         JsonElement result = await SendAsync(Interface + "join", p, ct).ConfigureAwait(false);
         return result.GetString();
     }

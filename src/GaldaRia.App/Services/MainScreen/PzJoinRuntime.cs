@@ -123,8 +123,7 @@ internal sealed class PzJoinRuntime
             }
             // A null reading skips the warning. For a 4 GiB heap the toast shows when less than 6
             // GiB (heap plus 2 GiB headroom) is available.
-            var available = PzMemory.AvailableBytes();
-            if (available is { } availableBytes && availableBytes < (long)(heap + 2) * (1L << 30))
+            if (PzMemory.AvailableBytes() is { } availableBytes && availableBytes < (heap + 2) * (1L << 30))
             {
                 _toasts.Show(
                     $"Available system memory is low for a {heap} GiB Java heap. Close other apps if the game stutters or fails to load.",
@@ -220,12 +219,11 @@ internal sealed class PzJoinRuntime
         }
     }
 
-    private static string LegacyToolsCache =>
-        Path.Combine(Platform.AppPaths.DataDir, "tools", "necroid");
+    private static string LegacyToolsCache => AppPaths.NecroidDir;
 
     private static bool HasLegacyMigration(string directory) =>
         LegacyNecroidMigration.HasWork(directory, LegacyToolsCache,
-            Platform.AppPaths.AutoJoinFilePath);
+            AppPaths.AutoJoinFilePath);
 
     private async Task<string[]> PrepareWindowsAsync(
         string directory, OperationStatus.IOperationStatusService? status,
@@ -248,7 +246,7 @@ internal sealed class PzJoinRuntime
             }, ct).ConfigureAwait(false);
             // Runs only after the join arguments were built successfully; if an earlier step
             // throws, the cache and the legacy join file stay in place.
-            LegacyNecroidMigration.Finish(directory, LegacyToolsCache, Platform.AppPaths.AutoJoinFilePath);
+            LegacyNecroidMigration.Finish(directory, LegacyToolsCache, AppPaths.AutoJoinFilePath);
             _log.LogInformation("Removed Necroid workspace and cache, legacy join file, and {ClassCount} loose game classes.", removed);
             status?.Complete(true);
             return joinArguments;

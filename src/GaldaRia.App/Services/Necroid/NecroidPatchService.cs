@@ -389,7 +389,7 @@ public sealed class NecroidPatchService : IPatchService
                     }
                 }
             }
-            if (total is { } tt && tt > 0) SetProgress(1.0);
+            if (total > 0) SetProgress(1.0);
         }
 
         AppendLog("Extracting…");
@@ -473,10 +473,9 @@ public sealed class NecroidPatchService : IPatchService
     {
         AppendLog("Checking for mod updates…");
         var stdout = new StringBuilder();
-        var captureStdout = new Action<string>(line => stdout.AppendLine(line));
         var rc = await _runner.RunAsync(
                 BinaryPath, BinDir, ModUpdateArgs,
-                onLine: OnNecroidLine, onStdoutLine: captureStdout,
+                onLine: OnNecroidLine, onStdoutLine: line => stdout.AppendLine(line),
                 ct: ct,
                 env: null)
             .ConfigureAwait(false);
@@ -547,12 +546,11 @@ public sealed class NecroidPatchService : IPatchService
     /// </summary>
     private async Task<int> VerifyInstallAsync(CancellationToken ct)
     {
-        var sink = new StringBuilder();
         return await _runner.RunAsync(
                 BinaryPath,
                 BinDir,
                 ["doctor", "--to", "client"],
-                onLine: line => { sink.AppendLine(line); DetectJavaMissing(line); },
+                onLine: DetectJavaMissing,
                 ct: ct,
                 env: null)
             .ConfigureAwait(false);
@@ -561,7 +559,7 @@ public sealed class NecroidPatchService : IPatchService
     private async Task EnsureWorkspaceAsync(CancellationToken ct)
     {
         // necroid init --from client is the workspace bootstrap; skipped once the pointer exists.
-        if (File.Exists(Path.Combine(BinDir, "data", ".necroid-pointer.json"))) return;
+        if (HasWorkspacePointer()) return;
         AppendLog("Initializing necroid workspace…");
         var rc = await Run(ct, "init", "--from", "client", "--yes").ConfigureAwait(false);
         if (rc != 0) throw new InvalidOperationException($"necroid init failed (exit {rc}).");

@@ -6,6 +6,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using GaldaRia.App.Services;
 using GaldaRia.Core.Api;
@@ -28,7 +29,6 @@ public partial class AccountPanelViewModel : ViewModelBase
     private readonly IServiceProvider _sp;
     private readonly ILogger<AccountPanelViewModel> _log;
 
-    // 7 taps within the window toggles multi-account mode.
     private const int AccountCap = 3;
     /// <summary>
     /// Seven taps within three seconds flip the setting; the queue holds only taps still inside
@@ -62,11 +62,11 @@ public partial class AccountPanelViewModel : ViewModelBase
         _isMultiAccountEnabled = _prefs.Current.MultiAccountEnabled;
     }
 
-    [ObservablePropertyAttribute] private Me? _user;
-    [ObservablePropertyAttribute] private string? _avatarUrl;
-    [ObservablePropertyAttribute] private Bitmap? _userAvatar;
-    [ObservablePropertyAttribute] private string _appVersion;
-    [ObservablePropertyAttribute] private bool _isMultiAccountEnabled;
+    [ObservableProperty] private Me? _user;
+    [ObservableProperty] private string? _avatarUrl;
+    [ObservableProperty] private Bitmap? _userAvatar;
+    [ObservableProperty] private string _appVersion;
+    [ObservableProperty] private bool _isMultiAccountEnabled;
 
     // Loads /me and the avatar; does nothing when no session is signed in.
     public async Task LoadAsync(CancellationToken ct)
@@ -118,7 +118,7 @@ public partial class AccountPanelViewModel : ViewModelBase
         }
     }
 
-    [RelayCommandAttribute]
+    [RelayCommand]
     private async Task SignOutAsync()
     {
         try
@@ -134,7 +134,7 @@ public partial class AccountPanelViewModel : ViewModelBase
         }
     }
 
-    [RelayCommandAttribute]
+    [RelayCommand]
     private void AppVersionTap()
     {
         var now = DateTimeOffset.UtcNow;
@@ -227,8 +227,8 @@ public partial class AccountPanelViewModel : ViewModelBase
             _toast.Show($"Account limit reached ({AccountCap})");
             return;
         }
-        var shell = (MainWindowViewModel)_sp.GetService(typeof(MainWindowViewModel))!;
-        var login = (LoginViewModel)_sp.GetService(typeof(LoginViewModel))!;
+        var shell = _sp.GetService<MainWindowViewModel>()!;
+        var login = _sp.GetService<LoginViewModel>()!;
         // The flag is set before the login view is shown so it opens in add-account mode.
         login.AddAccountMode = true;
         shell.Content = login;

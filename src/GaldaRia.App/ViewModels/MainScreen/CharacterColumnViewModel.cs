@@ -28,14 +28,14 @@ public partial class CharacterColumnViewModel : ViewModelBase
     public OnlinePlayersViewModel Online { get; }
     public PlayerSearchViewModel Search { get; }
 
-    [ObservablePropertyAttribute]
-    [NotifyPropertyChangedForAttribute(nameof(IsMineTab))]
-    [NotifyPropertyChangedForAttribute(nameof(IsOnlineTab))]
-    [NotifyPropertyChangedForAttribute(nameof(IsSearchTab))]
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsMineTab))]
+    [NotifyPropertyChangedFor(nameof(IsOnlineTab))]
+    [NotifyPropertyChangedFor(nameof(IsSearchTab))]
     private int _activeTabIndex;
 
-    [ObservablePropertyAttribute]
-    [NotifyPropertyChangedForAttribute(nameof(HasViewedPlayer))]
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasViewedPlayer))]
     private PlayerVm? _viewedPlayer;
 
     public bool IsMineTab => ActiveTabIndex == 0;
@@ -135,17 +135,17 @@ public partial class CharacterColumnViewModel : ViewModelBase
         var ct = _detailCts.Token;
         try
         {
-            var pd = await _players.GetCharacterByIdAsync(characterId, ct).ConfigureAwait(false);
+            var detail = await _players.GetCharacterByIdAsync(characterId, ct).ConfigureAwait(false);
             // Cancellation is checked here as well as on the UI thread because the request may
             // finish just as the selection changes.
-            if (pd is null || ct.IsCancellationRequested) return;
+            if (detail is null || ct.IsCancellationRequested) return;
             Dispatcher.UIThread.Post(() =>
             {
                 if (ct.IsCancellationRequested) return;
                 // Also ignores the result if the viewed player changed by a path that did not
                 // cancel this fetch.
                 if (!ReferenceEquals(ViewedPlayer, vm)) return;
-                vm.ApplyPublicDetail(pd);
+                vm.ApplyPublicDetail(detail);
             });
         }
         catch (OperationCanceledException) { /* selection changed mid-flight */ }

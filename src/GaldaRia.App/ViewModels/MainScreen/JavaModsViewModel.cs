@@ -23,7 +23,7 @@ public sealed partial class JavaModsViewModel : ViewModelBase
     /// selection names mods missing from the bundle; saving is the only way to drop those missing
     /// ids. False before any load succeeds.
     /// </summary>
-    private bool HasChanges => _selection is { } picker && (picker.Unavailable.Length is not 0 || Items.Any(item => item.Enabled != picker.Enabled.Contains(item.Id)));
+    private bool HasChanges => _selection is { } selection && (selection.Unavailable.Length is not 0 || Items.Any(item => item.Enabled != selection.Enabled.Contains(item.Id)));
 
     /// <summary>
     /// Opening the screen again keeps unsaved toggles and any load already running instead of

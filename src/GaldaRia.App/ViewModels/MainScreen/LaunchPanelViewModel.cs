@@ -181,10 +181,10 @@ public partial class LaunchPanelViewModel : ViewModelBase
         }
 
         var now = DateTime.UtcNow;
-        var timeSpan = expiresAt.Value - now;
+        var timeLeft = expiresAt.Value - now;
 
         // Zero or negative time left shows Expired rather than a negative countdown.
-        if (timeSpan <= TimeSpan.Zero)
+        if (timeLeft <= TimeSpan.Zero)
         {
             TimeLeftText = "Expired";
             return;
@@ -192,10 +192,10 @@ public partial class LaunchPanelViewModel : ViewModelBase
 
         // Output is "1h 5m 3s" at 65:03 left and "4:07" under an hour; minutes are not zero-padded
         // in the short form.
-        if (timeSpan.TotalHours >= 1)
-            TimeLeftText = $"{(int)timeSpan.TotalHours}h {timeSpan.Minutes}m {timeSpan.Seconds}s";
+        if (timeLeft.TotalHours >= 1)
+            TimeLeftText = $"{(int)timeLeft.TotalHours}h {timeLeft.Minutes}m {timeLeft.Seconds}s";
         else
-            TimeLeftText = $"{timeSpan.Minutes}:{timeSpan.Seconds:D2}";
+            TimeLeftText = $"{timeLeft.Minutes}:{timeLeft.Seconds:D2}";
     }
 
     private void TryAutoLaunch()

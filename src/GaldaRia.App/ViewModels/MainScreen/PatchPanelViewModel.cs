@@ -11,13 +11,13 @@ using GaldaRia.App.Services.OperationStatus;
 
 namespace GaldaRia.App.ViewModels.MainScreen;
 
+/// <summary>
+/// Mirrors the patch service into bindable state and forwards its log, status and progress into
+/// the shared footer operation. All handlers post to the UI thread, so the fields below are
+/// only touched there.
+/// </summary>
 public partial class PatchPanelViewModel : ViewModelBase
 {
-    /// <summary>
-    /// Mirrors the patch service into bindable state and forwards its log, status and progress into
-    /// the shared footer operation. All handlers post to the UI thread, so the fields below are
-    /// only touched there.
-    /// </summary>
     private readonly IPatchService _patch;
     private readonly IOperationStatusService _status;
     private readonly IServiceProvider _sp;

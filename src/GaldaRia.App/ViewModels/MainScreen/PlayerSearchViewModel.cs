@@ -34,7 +34,7 @@ public partial class PlayerSearchViewModel : ViewModelBase, IDisposable
         _log = log;
     }
 
-    /// <summary>Re-runs the current query against a different WLP season, or no season at all for stock Arma.</summary>
+    /// <summary>Re-runs the current query against a different WLP season, or no season at all without WLP.</summary>
     public void SetSeason(Guid? seasonId)
     {
         if (_seasonId == seasonId)

@@ -328,9 +328,7 @@ public partial class PlayerSelectionViewModel : ViewModelBase
         _detailCts?.Dispose();
         _detailCts = null;
 
-        Guid characterId;
-        if (value is not { IsCharacter: true, Player.CharacterId: { } resolved }) return;
-        characterId = resolved;
+        if (value is not { IsCharacter: true, Player.CharacterId: { } characterId }) return;
 
         // Show the cached copy immediately, then refetch below if it is older than the TTL.
         if (_detailCache.TryGetValue(characterId, out var cached))

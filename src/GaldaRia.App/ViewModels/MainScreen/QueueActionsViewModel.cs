@@ -223,7 +223,7 @@ public partial class QueueActionsViewModel : ViewModelBase
 
     public bool IsOnline =>
         QueueState?.SessionState == SessionState.Online
-        || Equals(QueueState?.SelectedPlayer?.IsOnlineNow, true);
+        || QueueState?.SelectedPlayer?.IsOnlineNow == true;
 
     public bool IsIdle => _roster.HasSelection && !InQueue && !HasActiveSession;
 

@@ -174,10 +174,10 @@ public partial class ServerInfoViewModel : ViewModelBase
             {
                 return $"…/{MaxServerSlots}";
             }
-            var playersOnline = Math.Max(0, Overview.OpenSpots);
+            var openSpots = Math.Max(0, Overview.OpenSpots);
             // The count is derived from free spots. OpenSpots 30 gives "70/100". A negative value
             // clamps to 0 and gives "100/100", and more than 100 open gives "0/100".
-            var joinedPlayers = Math.Max(0, MaxServerSlots - playersOnline);
+            var joinedPlayers = Math.Max(0, MaxServerSlots - openSpots);
             return $"{joinedPlayers}/{MaxServerSlots}";
         }
     }
