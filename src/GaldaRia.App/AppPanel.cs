@@ -7,7 +7,7 @@ namespace GaldaRia.App;
 /// Stored as a stable string in <see cref="LauncherSettings.ActivePanel"/>
 /// so user preferences survive a future reorder of the titlebar.
 /// <para>
-/// The legacy "Bot" panel was removed in the BotShell deletion (PR #116);
+/// The legacy "Bot" panel was removed;
 /// the Log panel was removed when its body was inlined into
 /// <see cref="MainWindow"/> as a persistent strip. Settings is a regular
 /// panel. Stale stored values map to the Patcher default via

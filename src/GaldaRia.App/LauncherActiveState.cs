@@ -12,7 +12,7 @@ namespace GaldaRia.App;
 /// rather than button-driven so the panel only used to surface Launching /
 /// Closing / WindowOpen states. That UI was dropped; the dispatcher now
 /// just routes <c>launch</c> / <c>close</c> to <see cref="Mods.ILaunchService"/>
-/// silently. See <c>.planning/CHATIO_CORE_INTEGRATION.md</c> Phase 8.4.
+/// silently.
 /// </remarks>
 public partial class LauncherActiveState : ObservableObject
 {
@@ -38,9 +38,9 @@ public partial class LauncherActiveState : ObservableObject
 
     /// <summary>
     /// Convenience for XAML <c>{Binding ActivePanel, Converter=…}</c> usages
-    /// that want a single-property check per tab. Avalonia's generated code
+    /// that want a single-property check per tab. The CommunityToolkit generator
     /// raises <c>PropertyChanged("ActivePanel")</c> when <c>_activePanel</c>
-    /// changes; this composite recomputes for that name and pushes through.
+    /// changes, but not for this composite.
     /// </summary>
     public bool IsPatcherActive => _activePanel == AppPanel.Patcher;
     /// <summary>

@@ -6,7 +6,7 @@ public partial class FooterPanel : UserControl
 {
     public FooterPanel()
     {
-        // Loads the XAML; its bindings expect a MainViewModel data context.
-        InitializeComponent(true);
+        // Loads the XAML; its bindings expect a MainScreenViewModel data context.
+        InitializeComponent();
     }
 }

@@ -5,7 +5,7 @@ using Avalonia.Markup.Xaml;
 namespace GaldaRia.App.Views.MainScreen;
 
 /// <summary>
-/// Indikátor fronty pro tlačítko hlavního spuštění.
+/// Queue indicator for the main launch button.
 /// </summary>
 public partial class QueueStatusPanel : UserControl
 {

@@ -6,7 +6,7 @@ namespace GaldaRia.App.Views.MainScreen;
 public partial class SettingsPanel : UserControl
 {
     /// <summary>
-    /// Layout and bindings come from SettingsPanel.axaml, typed against SettingsViewModel.
+    /// Layout and bindings come from SettingsPanel.axaml, typed against MainScreenViewModel.
     /// </summary>
     public SettingsPanel()
     {
